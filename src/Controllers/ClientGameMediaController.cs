@@ -31,7 +31,7 @@ public sealed class ClientGameMediaController : ControllerBase
         if (!await ctx.UsersMember.AsNoTracking().AnyAsync(u => u.Id == id && !u.IsDeleted && !u.IsDisabled, ct)) return null;
         // Taking two rows is enough to tell one live session from several; zero or more than one
         // both yield no entitlement, since the host group must be unambiguous.
-        var sessions = await ctx.Sessions.AsNoTracking().Where(s => s.UserId == id && s.State == (int)UserSessionState.Session).Select(s => new { s.Host!.HostGroupId }).Take(2).ToArrayAsync(ct);
+        var sessions = await ctx.Sessions.AsNoTracking().Where(s => s.UserId == id && s.State == GizmoDALModelTypes.SessionTypes.UserSessionState.Active).Select(s => new { s.Host!.HostGroupId }).Take(2).ToArrayAsync(ct);
         if (sessions.Length != 1) return null;
         // Entitlement follows the member and the host group of the single live session; titles
         // beyond the 2000 limit are left out.

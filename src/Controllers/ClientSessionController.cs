@@ -72,7 +72,7 @@ public class ClientSessionController : ControllerBase
         // The open session decides host and branch. Only an active session
         // contributes the usage details.
         var session = await db.Sessions
-            .Where(s => s.UserId == userId && s.State != UserSessionState.Closed)
+            .Where(s => s.UserId == userId && s.State != GizmoDALModelTypes.SessionTypes.UserSessionState.Ended)
             .OrderByDescending(s => s.Id)
             .Select(s => new { s.Id, s.HostId, s.BranchId, s.State })
             .FirstOrDefaultAsync(cancellationToken);
@@ -85,7 +85,7 @@ public class ClientSessionController : ControllerBase
 
         // Only an Active session adds UsageSlider; any other non-closed state still supplies host
         // and branch but leaves sessionIdForUsageSlider null, so UsageSlider serializes as null.
-        if (session is { State: UserSessionState.Active })
+        if (session is { State: GizmoDALModelTypes.SessionTypes.UserSessionState.Active })
         {
             sessionIdForUsageSlider = session.Id;
             // hostGroupId: the host row stores its group ID as host.HostGroupId directly.

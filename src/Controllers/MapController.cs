@@ -848,7 +848,7 @@ public class MapController : ControllerBase
                 .Join(context.Hosts, session => session.HostId, host => host.Id, (session, host) => new { session, host })
                 .Where(x => x.session.BranchId == branchId)
                 .Where(x => visibleHosts.Contains(x.session.HostId))
-                .Where(x => x.session.State != SessionState.Ended)
+                .Where(x => x.session.State != GizmoDALModelTypes.SessionTypes.UserSessionState.Ended)
                 .Select(x => new SessionRow { UserId = x.session.UserId, HostId = x.session.HostId, HostGroupId = x.host.HostGroupId })
                 .ToListAsync(cancellationToken);
         }

@@ -56,7 +56,7 @@ public class SessionsController : ControllerBase
                     from session in db.Sessions
                     join host in db.Hosts on session.HostId equals host.Id
                     where session.BranchId == branchId.Value
-                    where session.State != SessionState.Closed
+                    where session.State != GizmoDALModelTypes.SessionTypes.UserSessionState.Ended
                     select new SessionRow
                     {
                         UserId = session.UserId,

@@ -23,7 +23,7 @@ public sealed class NativePortalCatalogPricePreview(IGizmoDbContextProviderConcr
         using var db = _provider.GetDbNonProxyContext();
         var branch = await db.Branches.AsNoTracking().SingleOrDefaultAsync(b => b.Id == branchId && !b.IsDeleted && !b.IsDisabled, token); if (branch is null) return null;
         var u = await db.UsersMember.AsNoTracking().Include(x => x.UserGroup).ThenInclude(x => x.DiscountGroup).ThenInclude(x => x!.Discounts).ThenInclude(x => x.Discount).ThenInclude(x => x.Branches).SingleOrDefaultAsync(x => x.Id == userId, token); if (u is null || u.IsDeleted || u.IsDisabled || u.UserGroup is null) return null;
-        var sessions = await db.Sessions.AsNoTracking().Where(s => s.UserId == userId && s.State.HasFlag(UserSessionState.Active)).Select(s => new { s.Id, s.HostId, s.BranchId, HostGroupId = s.Host!.HostGroupId, HostBranchId = s.Host.HostGroup!.BranchId }).Take(2).ToListAsync(token);
+        var sessions = await db.Sessions.AsNoTracking().Where(s => s.UserId == userId && s.State.HasFlag(GizmoDALModelTypes.SessionTypes.UserSessionState.Active)).Select(s => new { s.Id, s.HostId, s.BranchId, HostGroupId = s.Host!.HostGroupId, HostBranchId = s.Host.HostGroup!.BranchId }).Take(2).ToListAsync(token);
         // Taking two rows is enough to detect more than one active session; an ambiguous session
         // state yields no scope at all.
         if (sessions.Count > 1) return null; var session = sessions.SingleOrDefault();
