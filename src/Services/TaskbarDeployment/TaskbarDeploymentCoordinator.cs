@@ -98,7 +98,7 @@ public sealed class TaskbarDeploymentCoordinator : BackgroundService
         return rows.Select(host => new TaskbarManagedHost(
             host.Id, host.BranchId, Math.Max(0, host.Number),
             new string((host.Name ?? "").Where(c => !char.IsControl(c)).Take(256).ToArray()),
-            connected.Contains(host.Id), "inactive")).ToArray();
+            connected.Contains(host.Id), "inactive", null, null, null, null)).ToArray();
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
