@@ -84,7 +84,7 @@ public sealed partial class HostMetricsCollector : BackgroundService
                 // shared across parallel calls.
                 await using var scope = _scopeFactory.CreateAsyncScope();
                 await _reader.RemoveCacheAsync(scope.ServiceProvider.GetRequiredService<IHostComputerService>(),
-                    cache.HostId, cache.Asset, cache.Log, token);
+                    cache.HostId, cache.Directory, cache.Executable, token);
             });
         }
         catch (OperationCanceledException) when (cleanup.IsCancellationRequested) { }

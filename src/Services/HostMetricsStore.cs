@@ -290,7 +290,10 @@ public sealed class HostMetricsStore : IDisposable
                 Average("cpu_load_percent", rolled),
                 Average("gpu_load_percent", rolled),
                 Average("memory_used_bytes", rolled),
-                Average("gpu_memory_used_bytes", rolled)
+                Average("gpu_memory_used_bytes", rolled),
+                rolled ? "MAX(cpu_load_percent/NULLIF(cpu_load_percent_count,0))" : "MAX(cpu_load_percent)",
+                UsedPercent("memory", rolled),
+                UsedPercent("disk", rolled)
             ]);
             var rows = new List<HostMetricsReportRow>(hostIds.Count);
             // One read transaction spans all pages, so every chunk sees the same snapshot of the
@@ -318,9 +321,9 @@ public sealed class HostMetricsStore : IDisposable
                         new object?[] { branchId, rolled ? fromMs / (Policy.RollupSeconds * 1000L) * (Policy.RollupSeconds * 1000L) : fromMs, toMs })
                         .Concat(rolled ? new object?[] { fromMs, toMs } : Array.Empty<object?>())
                         .Concat(new object?[] { branchId, retentionCutoff });
-                    rows.AddRange(db.Query(sql, 11, row =>
+                    rows.AddRange(db.Query(sql, 14, row =>
                     {
-                        var json = row[10] as string;
+                        var json = row[13] as string;
                         // The substring reads one character past 64 KiB, so an oversized stored
                         // snapshot is detected rather than silently truncated.
                         if (json?.Length > 64 * 1024) throw new IOException("Host metrics latest snapshot is too large");
@@ -328,7 +331,8 @@ public sealed class HostMetricsStore : IDisposable
                             ? null : JsonSerializer.Deserialize<HostMetricsReportLatest>(json, Json);
                         return new HostMetricsReportRow(Convert.ToInt32(row[0]),
                             Time(row, 2), Time(row, 3),
-                            Nullable(row, 4), Nullable(row, 5), Nullable(row, 6), Nullable(row, 7), Nullable(row, 8), Nullable(row, 9), latest);
+                            Nullable(row, 4), Nullable(row, 5), Nullable(row, 6), Nullable(row, 7), Nullable(row, 8), Nullable(row, 9), latest,
+                            Nullable(row, 10), Nullable(row, 11), Nullable(row, 12));
                     }, cancellationToken, parameterSource.ToArray()));
                 }
                 db.Execute("COMMIT");
@@ -486,6 +490,14 @@ public sealed class HostMetricsStore : IDisposable
     private static string Average(string column, bool rolled) => rolled
         ? "SUM(" + column + ")/NULLIF(SUM(" + column + "_count),0)"
         : "AVG(" + column + ")";
+
+    /// <summary>
+    /// Highest used share of the total in percent. Rollups hold sums, so each bucket's mean used
+    /// value is taken against the bucket's peak total.
+    /// </summary>
+    private static string UsedPercent(string prefix, bool rolled) => rolled
+        ? $"MAX(CASE WHEN {prefix}_total_bytes>0 AND {prefix}_used_bytes_count>0 THEN {prefix}_used_bytes*100.0/{prefix}_used_bytes_count/{prefix}_total_bytes END)"
+        : $"MAX(CASE WHEN {prefix}_total_bytes>0 THEN {prefix}_used_bytes*100.0/{prefix}_total_bytes END)";
 
     private static DateTimeOffset? Time(object?[] row, int index) => row[index] is null ? null : DateTimeOffset.FromUnixTimeMilliseconds(Convert.ToInt64(row[index]));
     private static double? Nullable(object?[] row, int index) => row[index] is null ? null : Convert.ToDouble(row[index]);

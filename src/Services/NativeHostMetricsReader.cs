@@ -255,6 +255,17 @@ public sealed class NativeHostMetricsReader
             return _cache.Select(pair => (pair.Key, pair.Value.Directory, pair.Value.Executable)).ToArray();
     }
 
+    /// <summary>
+    /// Hosts on which this reader still holds native state: a cached sampler copy, or a launch or
+    /// late cleanup that has not finished.
+    /// </summary>
+    public IReadOnlySet<int> OperationalHostIds()
+    {
+        lock (_cache)
+            return _cache.Keys.Concat(_launches.Where(pair => !pair.Value.IsCompleted).Select(pair => pair.Key))
+                .Concat(_lateCleanup.Where(pair => !pair.Value.IsCompleted).Select(pair => pair.Key)).ToHashSet();
+    }
+
     public async Task RemoveCacheAsync(object computer, int hostId, string directory, string executable, CancellationToken token)
     {
         lock (_cache)

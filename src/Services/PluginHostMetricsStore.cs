@@ -9,7 +9,17 @@ namespace GizmoV3.Plugin.FenmeNo.Services;
 public sealed record HostMetricsReportRow(int HostId, DateTimeOffset? FirstAt, DateTimeOffset? LastAt,
     double? CpuTemperatureMaxC, double? GpuTemperatureMaxC, double? CpuLoadAveragePercent,
     double? GpuLoadAveragePercent, double? MemoryUsedAverageBytes, double? GpuMemoryUsedAverageBytes,
-    HostMetricsReportLatest CurrentLatest);
+    HostMetricsReportLatest CurrentLatest, double? CpuLoadMaxPercent, double? MemoryUsedMaxPercent,
+    double? DiskUsedMaxPercent)
+{
+    public DateTimeOffset? LatestAt => LastAt;
+    /// <summary>
+    /// Staleness is judged from the newest snapshot, which may be older than the range.
+    /// </summary>
+    public DateTimeOffset? StaleAt => CurrentLatest?.At;
+    public double? CpuLoadMeanPercent => CpuLoadAveragePercent;
+    public HostMetricsReportLatest? Latest => CurrentLatest;
+}
 
 public sealed record HostMetricsReport(IReadOnlyList<HostMetricsReportRow> Hosts, int ResolutionSeconds, string BoundaryPolicy);
 public sealed class HostMetricsPolicy
