@@ -71,7 +71,7 @@ public class MapController : ControllerBase
         [FromServices] MapStore store,
         [FromServices] MapStateCache states,
         [FromServices] ILogger<MapController> logger,
-        [FromBody] MapPage page)
+        [FromBody(EmptyBodyBehavior = Microsoft.AspNetCore.Mvc.ModelBinding.EmptyBodyBehavior.Allow)] MapPage? page)
     {
         // The link is checked before the body so that a bad route value is reported as bad_link
         // even when the body is empty.
@@ -111,7 +111,7 @@ public class MapController : ControllerBase
 
             // The cache is only dropped when something actually changed. The other results leave
             // cached state as it is.
-            if (refreshResult == RatingRefreshResult.Updated)
+            if (refreshResult == RatingRefreshResult.Applied)
             {
                 states.Invalidate(link);
             }

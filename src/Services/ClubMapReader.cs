@@ -245,3 +245,9 @@ public sealed class ClubMapReader : IDisposable
     /// </summary>
     public void Dispose() => _http.Dispose();
 }
+
+/// <summary>The club map cannot be read now; Code is the error code the API answers with.</summary>
+public sealed class ClubMapUnavailableException(string code) : Exception(code)
+{
+    public string Code { get; } = code;
+}

@@ -24,6 +24,17 @@ public sealed class TvDashboard
     [JsonPropertyName("customCss")] [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public string? CustomCss { get; set; }
 
     /// <summary>
+    /// A missing dashboard is valid. Otherwise sizes, colours, the image, texts, widgets, styles
+    /// and the JSON size must all be within bounds.
+    /// </summary>
+    public static bool IsValid(TvDashboard? d) => d is null || d.Version == 1
+        && d.Width is >= 320 and <= 7680 && d.Height is >= 320 and <= 7680 && Color(d.Background) && Color(d.Accent)
+        && (d.BackgroundImage is null || d.BackgroundImage.IsValid()) && Text(d.Title, 200)
+        && d.Widgets is { Count: <= 64 } && d.Widgets.All(w => w is not null && Text(w.Kind, 64) && w.Kind.Length > 0)
+        && (d.MapBookings is null || Text(d.MapBookings, 64))
+        && TvAppearance.IsValid(d.Appearance) && TvAppearance.IsCssValid(d.CustomCss) && Utf8Size(d) <= 256 * 1024;
+
+    /// <summary>
     /// Unlike the taskbar check, tab, line feed and carriage return are allowed here, and the limit
     /// counts UTF-16 chars, not bytes.
     /// </summary>
@@ -77,4 +88,11 @@ public sealed class TvDashboard
         }
         return System.Text.Encoding.UTF8.GetByteCount(unescaped.ToString());
     }
+}
+
+/// <summary>One block of a TV dashboard; hidden blocks are not drawn.</summary>
+public sealed class TvWidget
+{
+    [JsonPropertyName("kind")] public string Kind { get; set; } = "";
+    [JsonPropertyName("visible")] public bool Visible { get; set; }
 }

@@ -86,3 +86,16 @@ public sealed class TvRatingSnapshot
         return (trimmed.StartsWith('+') ? "+" : "") + digits[..2] + new string('•', digits.Length - 4) + digits[^2..];
     }
 }
+
+/// <summary>One place of a rating: rank, player name and score.</summary>
+public sealed class TvRatingEntry
+{
+    [JsonPropertyName("rank")]
+    public int Rank { get; set; }
+
+    [JsonPropertyName("username")]
+    public string Username { get; set; } = "";
+
+    [JsonPropertyName("score")]
+    public double Score { get; set; }
+}
