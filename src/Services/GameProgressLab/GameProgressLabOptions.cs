@@ -25,6 +25,40 @@ public sealed class GameProgressLabOptions
 
     public static GameProgressLabOptions Disabled(string reason = "not_configured") => new(false, reason);
 
+    /// <summary>
+    /// Reads the operator's options file. It never throws: a missing, oversized or invalid file,
+    /// or an unavailable capability catalog, gives a disabled instance.
+    /// </summary>
+    public static GameProgressLabOptions Load(string path) {
+        try {
+            var file = new FileInfo(path);
+            if (!file.Exists) return Disabled("not_configured");
+            if (file.Length > MaximumConfigBytes) return Disabled("invalid_config");
+            var bytes = File.ReadAllBytes(path);
+            using (var document = JsonDocument.Parse(bytes, new JsonDocumentOptions { MaxDepth = 8 }))
+                if (DuplicateKeys(document.RootElement)) return Disabled("invalid_config");
+            var settings = JsonSerializer.Deserialize<Settings>(bytes, Json);
+            if (settings is not { Version: 1 }) return Disabled("invalid_config");
+            if (settings.Enabled is not true) return Disabled("disabled");
+            if (settings.Hosts is not { Length: > 0 and <= MaximumHosts } hosts || hosts.Any(h => h is null || h.HostId <= 0) || hosts.DistinctBy(h => h.HostId).Count() != hosts.Length)
+                return Disabled("invalid_config");
+            foreach (var host in hosts)
+                if (host.Files is not { Length: > 0 and <= MaximumSourcesPerHost } files || files.Any(f => f is null || !IsGame(f.Game) || !IsSpoolPath(f.Path)) || files.DistinctBy(f => f.Path, StringComparer.OrdinalIgnoreCase).Count() != files.Length)
+                    return Disabled("invalid_config");
+            if (settings.TesterKey is not null && !IsTesterKey(settings.TesterKey)) return Disabled("invalid_config");
+            return new(true, "configured",
+                hosts.Select(h => new GameProgressHost(h.HostId, h.Files!.Select(f => new GameProgressSource(f.Game!, f.Path!)).ToArray())).ToArray(),
+                settings.TesterKey is null ? null : Convert.FromHexString(settings.TesterKey));
+        }
+        catch (InvalidOperationException) {
+            // IsGame reads the embedded capability catalog, which throws when it is missing or bad.
+            return Disabled("catalog_unavailable");
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) {
+            return Disabled("invalid_config");
+        }
+    }
+
     public GameProgressHost? FindHost(int hostId) => Hosts.FirstOrDefault(h => h.HostId == hostId);
     public static bool IsGame(string? value) => GameProgressCatalog.IsCollectable(value);
 

@@ -12,7 +12,7 @@ namespace GizmoV3.Plugin.FenmeNo.Services.GameProgressLab;
 public sealed record GameProgressSnapshot
 {
     [Key("mo")] [JsonPropertyName("match_observation")]
-    public GameProgressMatchObservation MatchObservation { get; init; } = new();
+    public GameProgressMatchObservation? MatchObservation { get; init; }
     [Key("r")] [JsonPropertyName("role")]
     public string Role { get; init; } = "unknown";
     /// <summary>

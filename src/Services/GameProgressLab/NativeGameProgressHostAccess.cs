@@ -39,7 +39,7 @@ public sealed partial class NativeGameProgressHostAccess : IGameProgressLabHostA
             .FirstOrDefaultAsync(timeout.Token);
         // A BranchId below 1 counts as no branch, so the host is treated as unresolved rather than
         // scoped to an invalid branch.
-        return host == null || host.BranchId < 1 ? null : new GameProgressScope(host.BranchId, host.Id);
+        return host?.BranchId is not int branchId || branchId < 1 ? null : new GameProgressScope(branchId, host.Id);
     }
 
     public async Task<GameProgressBatch> ReadAsync(GameProgressScope scope, GameProgressSource source, CancellationToken token)
