@@ -8,7 +8,7 @@ public interface IProductGrantLedger
 {
     Task<IAsyncDisposable> LockAsync(CancellationToken cancellationToken);
     void EnsureIdentity(string identity);
-    ProductGrantJournal Read(string grantId);
+    ProductGrantJournal? Read(string grantId);
     void Write(ProductGrantJournal journal);
     void ValidatePendingIntegrity();
     bool HasPending(string grantId);
@@ -40,7 +40,7 @@ public interface ITimeGrantLedger
 {
     Task<IAsyncDisposable> LockAsync(CancellationToken cancellationToken);
     void EnsureIdentity(string identity);
-    TimeGrantJournal Read(string grantId);
+    TimeGrantJournal? Read(string grantId);
     void Write(TimeGrantJournal journal);
     void ValidatePendingIntegrity();
     bool HasPending(string grantId);

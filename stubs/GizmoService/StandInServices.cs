@@ -22,6 +22,10 @@ namespace GizmoService
             services.AddSingleton<IRealTimeEventsService>(provider => provider.GetRequiredService<RealTimeEventsService>());
             services.AddSingleton<UserUsageTimeLevelService>();
             services.AddSingleton<IApplicationPathsService>(new ApplicationPathsService(Path.Combine(data, "uploads")));
+            services.AddSingleton<ShiftRequirementService>();
+            services.AddTransient<ProductEntityCacheService>();
+            services.AddSingleton<ICartService, CartService>();
+            services.AddSingleton<IUserProductsService, UserProductsService>();
             return services;
         }
     }
