@@ -79,7 +79,7 @@ public abstract class JsonGrantLedger<TJournal> where TJournal : class
         if (phase != "committed" && !File.Exists(PendingPath(key)))
             WriteAtomic(PendingPath(key), Encoding.UTF8.GetBytes(grantId));
         WriteAtomic(JournalPath(key), JsonSerializer.SerializeToUtf8Bytes(journal, Json));
-        if (phase == "committed") File.Delete(PendingPath(key));
+        if (phase == "committed" && File.Exists(PendingPath(key))) File.Delete(PendingPath(key));
     }
 
     public bool HasPending(string grantId) => File.Exists(PendingPath(Key(grantId)));
