@@ -35,7 +35,7 @@ public sealed class BasicAuthHandler(IOptionsMonitor<StandInAuthOptions> options
         var operatorEntry = configuration.GetSection("Operators").GetChildren()
             .FirstOrDefault(entry => entry["Name"] == name && entry["Password"] == password);
         if (operatorEntry is not null)
-            return Success([new(ClaimTypes.Name, name), new(ClaimTypes.Role, "operator")]);
+            return Success([new(ClaimTypes.Name, name), new("nameid", operatorEntry["Id"] ?? "0"), new(ClaimTypes.Role, "operator")]);
 
         using var db = provider.GetDbNonProxyContext();
         var user = await db.Users.AsNoTracking().FirstOrDefaultAsync(u => u.Username == name && u.Password == password && !u.IsDeleted);
