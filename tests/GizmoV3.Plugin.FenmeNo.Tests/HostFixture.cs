@@ -13,7 +13,7 @@ public sealed class HostFixture : WebApplicationFactory<Program>
     public string DataDirectory { get; } = Directory.CreateTempSubdirectory("fenmeno-host-").FullName;
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
-        => builder.UseSetting("DataDirectory", DataDirectory);
+        => builder.UseEnvironment("Production").UseSetting("DataDirectory", DataDirectory);
 
     public HttpClient Operator() => As("Basic", "admin:admin");
 
