@@ -38,6 +38,7 @@ SeedData.Apply(app.Services, Path.GetFullPath(builder.Configuration["SeedFile"] 
 app.UseAuthentication();
 app.UseAuthorization();
 app.MapControllers();
+app.MapUsersApi();
 app.Run();
 
 public partial class Program;

@@ -274,7 +274,7 @@ public sealed class NativeDispatcher : IDisposable
             return false;
         var permitted = options.Reports.Where(r => r.BranchId == branchId).Select(r => r.Name).ToHashSet(StringComparer.Ordinal);
         var canonical = new Dictionary<string, object?>();
-        if (source.TryGetProperty("plugin", out JsonElement plugin) && plugin.ValueKind == JsonValueKind.String)
+        if (source.TryGetProperty("pluginVersion", out JsonElement plugin) && plugin.ValueKind == JsonValueKind.String)
             canonical["plugin"] = plugin.Clone();
         if (source.TryGetProperty("limits", out JsonElement limits) && limits.ValueKind == JsonValueKind.Object)
             canonical["limits"] = limits.Clone();
