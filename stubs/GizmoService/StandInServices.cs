@@ -21,6 +21,7 @@ namespace GizmoService
             services.AddSingleton<RealTimeEventsService>();
             services.AddSingleton<IRealTimeEventsService>(provider => provider.GetRequiredService<RealTimeEventsService>());
             services.AddSingleton<UserUsageTimeLevelService>();
+            services.AddSingleton<IHostStatusService, HostStatusService>();
             services.AddSingleton<IApplicationPathsService>(new ApplicationPathsService(Path.Combine(data, "uploads")));
             services.AddSingleton<ShiftRequirementService>();
             services.AddTransient<ProductEntityCacheService>();

@@ -25,6 +25,9 @@ public static class SeedData
             foreach (var row in rows!.AsArray())
                 db.Add(row.Deserialize(type)!);
         }
+        // Reservation dates in the seed count from 2000-01-01: they are moved to count from now.
+        foreach (var reservation in db.ChangeTracker.Entries<Gizmo.DAL.Entities.Reservation>())
+            reservation.Entity.Date = DateTime.UtcNow + (reservation.Entity.Date - new DateTime(2000, 1, 1));
         db.SaveChanges();
     }
 }
