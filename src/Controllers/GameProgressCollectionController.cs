@@ -59,9 +59,9 @@ public sealed class GameProgressCollectionController : ControllerBase
         Guid revision;
         try
         {
-            // Only the hyphenated 36-character form is accepted, for example
-            // "0f8fad5b-d9cb-469f-a165-70867728950e"; braces or a bare 32-digit form give 400.
-            revision = Guid.ParseExact(body.GetProperty("expectedRevision").GetString()!, "D");
+            // Only the bare 32-digit form that the view gives is accepted, for example
+            // "0f8fad5bd9cb469fa16570867728950e"; braces or hyphens give 400.
+            revision = Guid.ParseExact(body.GetProperty("expectedRevision").GetString()!, "N");
         }
         catch (FormatException)
         {
@@ -80,6 +80,14 @@ public sealed class GameProgressCollectionController : ControllerBase
             // A cancelled request returns 499 instead of letting the exception surface as a server
             // error.
             return StatusCode(StatusCodes.Status499ClientClosedRequest);
+        }
+        catch (GameProgressSettingsConflictException)
+        {
+            return Conflict();
+        }
+        catch (ArgumentException)
+        {
+            return BadRequest();
         }
         return Ok(View());
     }

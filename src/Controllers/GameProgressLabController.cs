@@ -129,7 +129,7 @@ public sealed class GameProgressLabController : Microsoft.AspNetCore.Mvc.Control
     }
 
     [HttpGet("hosts/{hostId:int}/matches")]
-    public Task<IActionResult> Matches(int hostId, [FromQuery] string game, [FromQuery] DateTimeOffset? from, [FromQuery] DateTimeOffset? to, [FromQuery] string[] modes, [FromQuery] string[] maps, [FromQuery] string[] heroes, [FromQuery] string[] results, [FromQuery] string[] completeness, [FromQuery] string[] lifecycles, [FromQuery] string streamId, [FromQuery] int limit = 100, [FromQuery] string cursor = null, CancellationToken token = default(CancellationToken))
+    public Task<IActionResult> Matches(int hostId, [FromQuery] string game, [FromQuery] DateTimeOffset? from, [FromQuery] DateTimeOffset? to, [FromQuery] string[] modes, [FromQuery] string[] maps, [FromQuery] string[] heroes, [FromQuery] string[] results, [FromQuery] string[] completeness, [FromQuery] string[] lifecycles, [FromQuery] string? streamId, [FromQuery] int limit = 100, [FromQuery] string? cursor = null, CancellationToken token = default(CancellationToken))
     {
         return Read(hostId, game, async delegate (GameProgressScope scope, CancellationToken ct)
         {
