@@ -149,6 +149,25 @@ public sealed class GameProgressTests(HostFixture host) : IDisposable
         await Assert.ThrowsAsync<NotSupportedException>(() => reader.ReadAsync(computer, 7, Source with { Path = "C:/gp/a.json" }, default));
     }
 
+    /// <summary>Each case edits the example version 2 spool file; "" leaves it valid.</summary>
+    [Theory]
+    [InlineData("", "", "")]
+    [InlineData("\"lastSequence\":2", "\"lastSequence\":3", "game_progress_window")]
+    [InlineData("\"sequence\":2", "\"sequence\":1", "game_progress_record")]
+    [InlineData("\"version\":2", "\"version\":1", "game_progress_match_version")]
+    [InlineData("\"result_source\":\"gsi_winner\"", "\"result_source\":\"terminal_score\"", "game_progress_match_result")]
+    [InlineData("\"kills\":5", "\"kills\":5.5", "game_progress_value")]
+    [InlineData("\"eventType\":\"result_observed\"", "\"eventType\":\"kills_up\"", "game_progress_event")]
+    [InlineData("\"droppedRecords\":0", "\"droppedRecords\":0,\"droppedRecords\":0", "game_progress_duplicate_key")]
+    [InlineData("\"droppedRecords\":0", "\"droppedRecords\":0,\"extra\":0", "game_progress_json")]
+    public void ParseRefusesBatchesOutsideTheRules(string from, string to, string code)
+    {
+        var json = File.ReadAllText(Path.Combine(GameProgressLabHost.Example, "hosts", "1", "C", "ProgramData", "FenmeNo", "GameProgress", "dota2.json"));
+        var bytes = System.Text.Encoding.UTF8.GetBytes(from == "" ? json : json.Replace(from, to));
+        if (code == "") Assert.Equal(2, GameProgressRules.Parse(bytes).Records.Count);
+        else Assert.Equal(code, Assert.Throws<FormatException>(() => GameProgressRules.Parse(bytes)).Message);
+    }
+
     [Fact]
     public async Task AnUnfinishedReadBlocksTheHostAndItsImports()
     {
