@@ -123,9 +123,10 @@ public sealed class HostMetricsController(IGizmoDbContextProviderConcrete provid
                 ? new
                 {
                     hostId = h.Id, name = h.Name, number = h.Number, groupId = h.GroupId, groupName = h.GroupName,
-                    hasData = true, value.LatestAt, value.StaleAt, value.CpuLoadMeanPercent, value.CpuLoadMaxPercent, value.MemoryUsedMaxPercent,
+                    hasData = value.LastAt is not null || value.CurrentLatest is not null, LatestAt = value.LastAt, value.StaleAt,
+                    CpuLoadMeanPercent = value.CpuLoadAveragePercent, value.CpuLoadMaxPercent, value.MemoryUsedMaxPercent,
                     diskUsedMaxPercent = value.DiskUsedMaxPercent, value.CpuTemperatureMaxC, value.GpuTemperatureMaxC,
-                    latest = value.Latest, stale = value.StaleAt is null || now - value.StaleAt.Value > TimeSpan.FromMinutes(2)
+                    latest = value.CurrentLatest, stale = value.StaleAt is null || now - value.StaleAt.Value > TimeSpan.FromMinutes(2)
                 }
                 : new
                 {

@@ -47,15 +47,15 @@ public sealed class HostMetricsSafetyController(
             // conflict handled below.
             return await collection.ConfigureWhilePausedAsync<IActionResult>(async cancellation =>
             {
-                await using var db = await provider.GetConcreteProvider().CreateContextAsync(cancellation);
-                var hostIds = await db.Hosts.AsNoTracking().Select(h => h.HostId)
+                await using var db = provider.GetDbNonProxyContext();
+                var hostIds = await db.Hosts.AsNoTracking().Select(h => h.Id)
                     .ToListAsync(cancellation);
                 var operational = reader.OperationalHostIds();
                 var valid = new HashSet<int>(hostIds);
                 // Legacy hosts have no profile, are missing from the Hosts table and are still
                 // reported operational by the reader. They stay addressable so their scope can
                 // still be saved.
-                var legacy = safety.Snapshot().Hosts.Where(h => h.Profile is null && !valid.Contains(h.HostId) && operational.Contains(h.HostId)).Select(h => h.HostId).ToHashSet();
+                var legacy = safety.State.Hosts.Where(h => h.Profile is null && !valid.Contains(h.HostId) && operational.Contains(h.HostId)).Select(h => h.HostId).ToHashSet();
                 var incoming = hosts.Select(h => h.HostId).ToHashSet();
                 // Id 0 is accepted only as the sole entry, and int.MaxValue passes without a
                 // registry check. Any other id must be in the Hosts table or be a legacy host that
@@ -63,7 +63,7 @@ public sealed class HostMetricsSafetyController(
                 if (incoming.Contains(0) && incoming.Any(id => id != 0) || incoming.Any(id => id != 0 && id != int.MaxValue && !valid.Contains(id) && !legacy.Contains(id)))
                     return BadRequest(new { error = "unknown_host_id", message = "Неизвестный компьютер: выберите компьютер полного реестра или глобальные настройки." });
 
-                await safety.ApplyAsync(hosts, cancellation);
+                await safety.SetScopesAsync(hosts, cancellation);
                 return Ok(safety.State);
             }, token);
         }

@@ -12,13 +12,10 @@ public sealed record HostMetricsReportRow(int HostId, DateTimeOffset? FirstAt, D
     HostMetricsReportLatest CurrentLatest, double? CpuLoadMaxPercent, double? MemoryUsedMaxPercent,
     double? DiskUsedMaxPercent)
 {
-    public DateTimeOffset? LatestAt => LastAt;
     /// <summary>
     /// Staleness is judged from the newest snapshot, which may be older than the range.
     /// </summary>
     public DateTimeOffset? StaleAt => CurrentLatest?.At;
-    public double? CpuLoadMeanPercent => CpuLoadAveragePercent;
-    public HostMetricsReportLatest? Latest => CurrentLatest;
 }
 
 public sealed record HostMetricsReport(IReadOnlyList<HostMetricsReportRow> Hosts, int ResolutionSeconds, string BoundaryPolicy);

@@ -115,8 +115,71 @@ public sealed class HostMetricsServicesTests : IDisposable
         Assert.Equal(rolled ? "exclude_overlapping_rollup_buckets" : "raw_samples", report.BoundaryPolicy);
         var row = report.Hosts[0];
         Assert.Equal((cpu, memory, disk), (row.CpuLoadMaxPercent, row.MemoryUsedMaxPercent, row.DiskUsedMaxPercent));
-        Assert.Equal((start.AddSeconds(70), start.AddSeconds(70), 40d), (row.LatestAt, row.StaleAt, row.CpuLoadMeanPercent));
-        Assert.Equal((8, null, null), (report.Hosts[1].HostId, report.Hosts[1].CpuLoadMaxPercent, report.Hosts[1].Latest));
+        Assert.Equal((start.AddSeconds(70), start.AddSeconds(70), 40d), (row.LastAt, row.StaleAt, row.CpuLoadAveragePercent));
+        Assert.Equal((8, null, null), (report.Hosts[1].HostId, report.Hosts[1].CpuLoadMaxPercent, report.Hosts[1].CurrentLatest));
+    }
+
+    [Theory]
+    [InlineData(20, 120, null, true)]
+    [InlineData(19.9, 90, null, false)]
+    [InlineData(80, 120.1, null, false)]
+    [InlineData(90, 90, null, false)]
+    [InlineData(double.NaN, 90, null, false)]
+    [InlineData(80, 90, "0,100", true)]
+    [InlineData(80, 90, "5,5", false)]
+    [InlineData(80, 90, "-1,10", false)]
+    [InlineData(80, 90, "5,101", false)]
+    public void TemperatureBandsNeedWarningBelowCriticalAndDiskBandsCriticalBelowWarning(double warning, double critical, string? disk, bool valid)
+    {
+        var band = disk?.Split(',').Select(double.Parse).ToArray();
+        var limits = new HostTemperatureLimits(new(80, 90), new(warning, critical))
+            { Disk = band is null ? null : new(true, band[1], band[0]) };
+        Assert.Equal(valid, HostTemperatureLimits.Valid(limits));
+    }
+
+    [Theory]
+    [InlineData("""{"cpuTemperatureC":150,"cpuLoadPercent":100,"memoryUsedBytes":4,"memoryTotalBytes":4,"gpus":[{"temperatureC":-20}]}""", true)]
+    [InlineData("""{"cpuTemperatureC":150.1}""", false)]
+    [InlineData("""{"gpuLoadPercent":100.5}""", false)]
+    [InlineData("""{"cpuClockMhz":-1}""", false)]
+    [InlineData("""{"cpuPowerW":1e17}""", false)]
+    [InlineData("""{"diskUsedBytes":5,"diskTotalBytes":4}""", false)]
+    [InlineData("""{"gpus":[null]}""", false)]
+    [InlineData("""{"gpus":[{"temperatureC":-21}]}""", false)]
+    [InlineData("""{"gpus":[{"memoryUsedBytes":2,"memoryTotalBytes":1}]}""", false)]
+    [InlineData("""{"sources":{"cpuLoadPercent":" "}}""", false)]
+    [InlineData("""{"sensorStatus":"LONG"}""", false)]
+    public void SamplesOutsideTheStoreLimitsAreRefused(string json, bool valid)
+    {
+        var sample = JsonSerializer.Deserialize<HostMetricSample>(json.Replace("LONG", new string('x', 2049)), new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
+        var refused = Record.Exception(() => HostMetricsStore.Validate(sample));
+        Assert.Equal(valid, refused is null);
+        Assert.True(refused is null or ArgumentException);
+    }
+
+    [Fact]
+    public async Task OldSamplesAreReadFromRollupsAndDroppedAfterRetention()
+    {
+        var start = new DateTimeOffset(2025, 1, 6, 12, 0, 0, TimeSpan.Zero);
+        var clock = new Clock { Now = start.AddSeconds(10) };
+        var path = Path.Combine(_folder, "metrics.sqlite");
+        using var store = new HostMetricsStore(path, clock);
+        long Rows(string table) { using var db = new HostMetricsSqlite(path); return db.Scalar($"SELECT COUNT(*) FROM fenmeno_metrics_{table} WHERE host_id=7"); }
+        await store.AppendAsync(1, 7, new() { CpuLoadPercent = 20, CpuTemperatureC = 70 });
+        clock.Now = start.AddSeconds(40);
+        await store.AppendAsync(1, 7, new() { CpuLoadPercent = 60, CpuTemperatureC = 50 });
+        Assert.Equal((2, 1), (Rows("samples"), Rows("rollups")));
+
+        clock.Now = start.AddHours(49);
+        await store.AppendAsync(1, 8, new() { CpuLoadPercent = 1 });
+        Assert.Equal((0, 1, 1), (Rows("samples"), Rows("rollups"), Rows("latest")));
+        var history = await store.ReadAsync(1, 7, start, start.AddMinutes(5), 10);
+        var point = Assert.Single(history.Points);
+        Assert.Equal(("exclude_overlapping_rollup_buckets", 40d, 70d), (history.BoundaryPolicy, point.CpuLoadPercent, point.CpuTemperatureC));
+
+        clock.Now = start.AddDays(31);
+        await store.AppendAsync(1, 8, new() { CpuLoadPercent = 1 });
+        Assert.Equal((0, 0), (Rows("rollups"), Rows("latest")));
     }
 
     private sealed class Clock : TimeProvider
