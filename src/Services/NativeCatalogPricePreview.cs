@@ -115,7 +115,7 @@ public sealed class NativeCatalogPricePreview : ICatalogPriceNative
                 p.OrderOptions,
                 p.IsDeleted,
                 BranchAllowed = p.Branches.Any(b => b.BranchId == session.BranchId && b.IsEnabled),
-                GroupAllowed = !p.DisallowedUserGroups.Any(g => g.UserGroupId == group.Id && !g.IsDisallowed),
+                GroupAllowed = !p.DisallowedUserGroups.Any(g => g.UserGroupId == group.Id && g.IsDisallowed),
                 Hidden = p.HiddenHostGroups.Any(h => h.HostGroupId == session.HostGroupId && h.IsHidden)
             })
             .ToListAsync(cancellationToken);

@@ -48,6 +48,9 @@ namespace Gizmo.DAL.Contexts
             modelBuilder.Entity<Shift>();
             modelBuilder.Entity<DiscountGroup>();
             modelBuilder.Entity<ProductBase>().HasOne(p => p.Period).WithOne(p => p.Product).HasForeignKey<ProductPeriod>("ProductId");
+            modelBuilder.Entity<ProductBase>().HasMany(p => p.Branches).WithOne().HasForeignKey(b => b.ProductId);
+            modelBuilder.Entity<ProductBase>().HasMany(p => p.DisallowedUserGroups).WithOne().HasForeignKey(g => g.ProductId);
+            modelBuilder.Entity<ProductBase>().HasMany(p => p.HiddenHostGroups).WithOne().HasForeignKey(h => h.ProductId);
             modelBuilder.Entity<Product>();
             modelBuilder.Entity<ProductTime>();
             modelBuilder.Entity<ProductBundle>();
