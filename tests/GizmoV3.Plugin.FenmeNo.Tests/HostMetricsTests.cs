@@ -145,11 +145,11 @@ public sealed class HostMetricsTests(HostFixture host)
         var client = As(app);
         await Select(client, 1, 2);
         var before = (await Send(client, HttpMethod.Get, "/report?branchId=1")).Body;
-        Assert.Equal((3, 0, 3), Summary(before));
+        Assert.Equal((6, 0, 6), Summary(before));
         await Cycle(app);
 
         var report = (await Send(client, HttpMethod.Get, "/report?branchId=1")).Body;
-        Assert.Equal((3, 2, 1), Summary(report));
+        Assert.Equal((6, 2, 4), Summary(report));
         var rows = report.GetProperty("rows").EnumerateArray().ToDictionary(r => r.GetProperty("hostId").GetInt32());
         Assert.True(rows[1].GetProperty("latestAt").TryGetDateTimeOffset(out _));
         Assert.True(rows[1].GetProperty("cpuLoadMeanPercent").GetDouble() is >= 0 and <= 100);
@@ -172,7 +172,7 @@ public sealed class HostMetricsTests(HostFixture host)
 
         var hosts = (await Send(client, HttpMethod.Get, "/latest?branchId=1&compact=true")).Body.GetProperty("hosts").EnumerateArray()
             .ToDictionary(h => h.GetProperty("hostId").GetInt32());
-        Assert.Equal([1, 2, 3], hosts.Keys.Order());
+        Assert.Equal([1, 2, 3, 21, 22, 23], hosts.Keys.Order());
         var latest = hosts[1].GetProperty("latest");
         Assert.Equal(["at", "cpuTemperatureC", "gpuTemperatureC", "diskUsedBytes", "diskTotalBytes", "disks"], latest.EnumerateObject().Select(p => p.Name));
         Assert.Equal("C:", latest.GetProperty("disks")[0].GetProperty("id").GetString());
