@@ -65,7 +65,7 @@ namespace GizmoV3.Plugin.FenmeNo
             services.AddHostedService(provider => provider.GetRequiredService<GameProgressCollector>());
             services.AddSingleton<MapStore>();
             services.AddSingleton<MapStateCache>();
-            services.AddSingleton<ClubMapReader>();
+            services.AddSingleton(_ => new ClubMapReader(new HttpClient(), Webhook.WebhookModule.MapReadEndpoints));
             services.AddSingleton<ITimeGrantLedger, TimeGrantLedger>();
             services.AddSingleton<ITimeGrantNative, NativeTimeGrant>();
             services.AddSingleton<TimeGrantService>();

@@ -15,6 +15,7 @@ public static class Program
         var app = builder.Build();
         app.UseWebSockets();
         app.MapGateway();
+        app.MapReceiver();
         return app;
     }
 }

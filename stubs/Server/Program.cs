@@ -31,6 +31,7 @@ foreach (var registrar in plugin.GetExportedTypes()
              .ThenBy(registrar => registrar.GetType().FullName, StringComparer.Ordinal))
     registrar.RegisterServices(builder.Services);
 builder.Services.AddControllers().AddApplicationPart(plugin);
+builder.Services.AddModules(plugin, builder.Configuration, data);
 
 var app = builder.Build();
 SeedData.Apply(app.Services, Path.GetFullPath(builder.Configuration["SeedFile"] ?? "seed.json", builder.Environment.ContentRootPath));
@@ -38,6 +39,7 @@ SeedData.Apply(app.Services, Path.GetFullPath(builder.Configuration["SeedFile"] 
 app.UseAuthentication();
 app.UseAuthorization();
 app.MapControllers();
+app.MapStandInEvents();
 app.Run();
 
 public partial class Program;
