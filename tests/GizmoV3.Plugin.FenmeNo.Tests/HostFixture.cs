@@ -8,12 +8,14 @@ namespace GizmoV3.Plugin.FenmeNo.Tests;
 /// <summary>
 /// The example host with the plug-in, on a fresh data folder and the example seed.
 /// </summary>
-public sealed class HostFixture : WebApplicationFactory<Program>
+public class HostFixture : WebApplicationFactory<Program>
 {
     public string DataDirectory { get; } = Directory.CreateTempSubdirectory("fenmeno-host-").FullName;
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
-        => builder.UseEnvironment("Production").UseSetting("DataDirectory", DataDirectory);
+        => builder.UseEnvironment("Production").UseSetting("DataDirectory", DataDirectory)
+            // Without the example integration of appsettings.json: no webhook module runs here.
+            .UseSetting("Integrations:0:TypeGuid", "");
 
     public HttpClient Operator() => As("Basic", "admin:admin");
 
