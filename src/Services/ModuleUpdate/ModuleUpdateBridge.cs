@@ -169,9 +169,9 @@ public sealed class ModuleUpdateBridge(ModuleUpdateGate gate, IModuleScriptLaunc
 
     /// <summary>
     /// Read until a valid enrollment is found, then kept: the helper's setup may enroll while the
-    /// plug-in runs.
+    /// plug-in runs. It carries the shared secret, so callers show only its other fields.
     /// </summary>
-    private ModuleUpdaterEnrollment? Enrollment()
+    public ModuleUpdaterEnrollment? Enrollment()
     {
         if (enrollment is not null) return enrollment;
         try
