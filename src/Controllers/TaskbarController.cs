@@ -12,8 +12,8 @@ namespace GizmoV3.Plugin.FenmeNo.Controllers;
 [ModuleController]
 [ApiController]
 [Route("/api/fenmeno/taskbar")]
-public sealed class TaskbarController : ControllerBase {
-  private static readonly TaskbarSettingsStore Store = new(PathHelper.PluginDir);
+public sealed class TaskbarController(TaskbarSettingsStore store) : ControllerBase {
+  private readonly TaskbarSettingsStore Store = store;
 
   /// <summary>Reads the saved panel settings for the Gizmo settings tab.</summary>
   [HttpGet]

@@ -135,6 +135,8 @@ namespace Gizmo.DAL.Entities
     {
         public int Id { get; set; }
         public string Title { get; set; } = "";
+        /// <summary>Stand-in: the one host group that offers the application; null for every group.</summary>
+        public int? HostGroupId { get; set; }
         public virtual ICollection<AppExe> AppExes { get; set; } = new List<AppExe>();
     }
 

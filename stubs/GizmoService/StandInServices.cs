@@ -26,6 +26,7 @@ namespace GizmoService
             services.AddTransient<ProductEntityCacheService>();
             services.AddSingleton<ICartService, CartService>();
             services.AddSingleton<IUserProductsService, UserProductsService>();
+            services.AddSingleton<IUserApplicationsService, UserApplicationsService>();
             return services;
         }
     }

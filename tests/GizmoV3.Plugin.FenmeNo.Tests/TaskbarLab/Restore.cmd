@@ -1,0 +1,2 @@
+@echo off
+rem Lab release: nothing to restore.
