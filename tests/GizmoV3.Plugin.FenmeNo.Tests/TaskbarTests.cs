@@ -94,7 +94,7 @@ public sealed class TaskbarTests(HostFixture host)
     {
         var api = Api(host);
         var read = await Ok(api.GetAsync(Deployment));
-        Assert.Equal([1, 2, 3], read.GetProperty("hosts").EnumerateArray().Select(pc => pc.GetProperty("hostId").GetInt32()));
+        Assert.Equal([1, 2, 3, 21, 22, 23], read.GetProperty("hosts").EnumerateArray().Select(pc => pc.GetProperty("hostId").GetInt32()));
         var saved = await Ok(api.PostAsJsonAsync(Deployment, new { config = Policy, revision = read.GetProperty("revision").GetString() }));
         Assert.True(saved.GetProperty("config").GetProperty("enabled").GetBoolean());
         await Refused(api.GetAsync("/api/fenmeno/taskbar/deployment?branchId=0"), HttpStatusCode.BadRequest, "taskbar_deployment_invalid_branch");
