@@ -42,7 +42,7 @@ public sealed class GameProgressLabHost : WebApplicationFactory<Program>
     }
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
-        => builder.UseEnvironment("Production").UseSetting("DataDirectory", DataDirectory);
+        => builder.UseEnvironment("Production").UseSetting("DataDirectory", DataDirectory).UseSetting("Integrations:0:TypeGuid", "");
 
     public HttpClient Client(string? key = "aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa")
     {
