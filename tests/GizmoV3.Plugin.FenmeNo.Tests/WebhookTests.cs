@@ -5,6 +5,7 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using GizmoV3.Plugin.FenmeNo.Services;
 using GizmoV3.Plugin.FenmeNo.Webhook;
 using Microsoft.AspNetCore.Builder;
@@ -38,7 +39,7 @@ public sealed class WebhookHostFixture : HostFixture
             if (!context.Request.Path.Value!.EndsWith("/club-map")) { context.Response.StatusCode = Answer; return; }
             await context.Response.WriteAsJsonAsync(JsonDocument.Parse("""
                 {"schemaVersion":1,"branchId":1,"mapStatus":"ready","map":{"type":"free","canvasWidthPx":800,"canvasHeightPx":400,
-                 "blockBorderRadiusPx":0,"items":[{"type":"pc","id":1,"x":0,"y":0},{"type":"pc","id":3,"x":90,"y":0}]}}
+                 "blockBorderRadiusPx":0,"items":[{"type":"pc","id":1,"x":0,"y":0},{"type":"pc","id":3,"x":90,"y":0},{"type":"pc","id":5,"x":180,"y":0}]}}
                 """));
         });
         receiver.Start();
@@ -142,6 +143,7 @@ public sealed class WebhookTests(WebhookHostFixture host) : IClassFixture<Webhoo
     [Fact]
     public async Task RefusedBatchIsQuarantinedAfterItsAttemptsThenExportedArchivedAndAcknowledged()
     {
+        host.CreateClient().Dispose();
         WebhookModule.Instances.Single().BackoffUnit = TimeSpan.FromMilliseconds(1);
         host.Answer = 422;
         try
@@ -178,10 +180,10 @@ public sealed class WebhookTests(WebhookHostFixture host) : IClassFixture<Webhoo
     }
 
     [Fact]
-    public async Task ClubMapReaderReadsTheSignedMapFromTheWebhookUrl()
+    public async Task CurrentClubMapIsTheSignedReadFromTheWebhookUrlFilteredToTheBranchPcs()
     {
-        var map = await host.Services.GetRequiredService<ClubMapReader>().ReadAsync(1, new HashSet<int> { 1 }, default);
-        Assert.Equal(1, (int)Assert.Single(map["map"]!["items"]!.AsArray())!["id"]!);
+        var map = JsonNode.Parse(await host.Operator().GetStringAsync("/api/fenmeno/map/current?branchId=1"))!;
+        Assert.Equal([1, 3], map["map"]!["items"]!.AsArray().Select(item => (int)item!["id"]!));
         var read = host.Received.Last(r => r.Path == "/hook/club-map");
         var h = read.Headers;
         Assert.Equal("sha256=" + WebhookHostFixture.Hmac($"fenmeno.club-map.read.v1\n{h["X-FenmeNo-Timestamp"]}\n{h["X-FenmeNo-Nonce"]}\n{read.Body}"), h["X-FenmeNo-Signature"]);
