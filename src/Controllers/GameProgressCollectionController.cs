@@ -85,10 +85,6 @@ public sealed class GameProgressCollectionController : ControllerBase
         {
             return Conflict();
         }
-        catch (ArgumentException)
-        {
-            return BadRequest();
-        }
         return Ok(View());
     }
 

@@ -168,9 +168,8 @@ public sealed class GameProgressLabTests(GameProgressLabHost lab) : IClassFixtur
         var read = await _client.GetAsync(Switch);
         Assert.Equal("no-store", read.Headers.CacheControl?.ToString());
         var revision = (await Json(read)).GetProperty("revision").GetString();
-        object Change(bool enabled, string? expected, bool retain = true) => new { schemaVersion = 1, enabled, expectedRevision = expected, retainHistory = retain };
+        object Change(bool enabled, string? expected) => new { schemaVersion = 1, enabled, expectedRevision = expected, retainHistory = true };
         Assert.Equal(HttpStatusCode.BadRequest, (await _client.PutAsJsonAsync(Switch, new { schemaVersion = 1, enabled = false, expectedRevision = revision, retainHistory = true, extra = 1 })).StatusCode);
-        Assert.Equal(HttpStatusCode.BadRequest, (await _client.PutAsJsonAsync(Switch, Change(false, revision, retain: false))).StatusCode);
 
         var off = await Json(await _client.PutAsJsonAsync(Switch, Change(false, revision)));
         Assert.False(off.GetProperty("collection").GetBoolean());

@@ -88,14 +88,13 @@ public sealed class GameProgressTests(HostFixture host) : IDisposable
     }
 
     [Fact]
-    public async Task SwitchChangesNeedTheRevisionAndRetainedHistoryAndSurviveReload()
+    public async Task SwitchChangesNeedTheRevisionAndSurviveReload()
     {
         var path = Path.Combine(_dir, "switch.json");
         var control = new GameProgressCollectionControl(path, configured: true);
         var first = control.State;
         Assert.True(first.Enabled);
         var revision = Guid.ParseExact(first.Revision, "N");
-        await Assert.ThrowsAsync<ArgumentException>(() => control.ChangeAsync(false, revision, retainHistory: false, default));
         await Assert.ThrowsAsync<GameProgressSettingsConflictException>(() => control.ChangeAsync(false, Guid.NewGuid(), true, default));
         var changed = await control.ChangeAsync(false, revision, true, default);
         Assert.False(changed.Enabled);

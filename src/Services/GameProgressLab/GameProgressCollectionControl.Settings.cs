@@ -5,14 +5,11 @@ namespace GizmoV3.Plugin.FenmeNo.Services.GameProgressLab;
 public sealed partial class GameProgressCollectionControl
 {
     /// <summary>
-    /// The controller's form of <see cref="SetEnabledAsync"/>. History is always kept: nothing can
-    /// purge it, so a request to drop it is refused rather than ignored.
+    /// The controller's form of <see cref="SetEnabledAsync"/>. The store never deletes history, so
+    /// retainHistory changes nothing and the state keeps saying the history is retained.
     /// </summary>
     public Task<GameProgressCollectionState> ChangeAsync(bool enabled, Guid expectedRevision, bool retainHistory, CancellationToken token)
-    {
-        if (!retainHistory) throw new ArgumentException("Game progress history cannot be discarded.", nameof(retainHistory));
-        return SetEnabledAsync(enabled, expectedRevision.ToString("N"), token);
-    }
+        => SetEnabledAsync(enabled, expectedRevision.ToString("N"), token);
 
     /// <summary>
     /// Reads the switch file once, under _gate. Without a file collection follows the options; a
