@@ -1,15 +1,11 @@
 using System.Data;
 using System.Data.Common;
 using System.Diagnostics;
-using System.Text.RegularExpressions;
 
 namespace GizmoV3.Plugin.FenmeNo.Sql;
 
 public static partial class CatalogRunner
 {
-    [GeneratedRegex(@"(?<![@\w])@(?<name>[A-Za-z_][A-Za-z0-9_]*)", RegexOptions.CultureInvariant)]
-    private static partial Regex ParameterRegex();
-
     /// <summary>
     /// Runs one entry inside the report's transaction. The SQL is built in the same order as the
     /// render preview: conditions, then schedules, then list expansion. Rows and cells are charged
@@ -36,10 +32,6 @@ public static partial class CatalogRunner
             var (sql, parameters) = SqlTemplate.ExpandLists(conditioned, values!, parameter => TypeOf(entry, parameter));
             if (sql.Contains("/*#", StringComparison.Ordinal))
                 throw new FormatException($"{entry.Name}: unreplaced placeholder");
-            var unknown = ParameterRegex().Matches(sql).Select(match => match.Groups["name"].Value)
-                .FirstOrDefault(name => !parameters.Any(p => p.Key.Equals(name, StringComparison.OrdinalIgnoreCase)));
-            if (unknown is not null)
-                throw new FormatException($"{entry.Name}: unknown parameter @{unknown}");
 
             await using var command = connection.CreateCommand();
             command.Transaction = transaction;

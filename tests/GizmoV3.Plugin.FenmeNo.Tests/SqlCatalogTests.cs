@@ -81,8 +81,8 @@ public sealed class SqlCatalogTests
         Assert.Equal([2L, 3L], result.Rows.Select(r => r[0]));
         Assert.Equal("n3", result.Rows[1][1]);
 
-        var unknown = Entry("SELECT @other");
-        await Assert.ThrowsAsync<FormatException>(() => CatalogRunner.RunOneAsync(connection, transaction, unknown, [], new SqlReportBudget(), false, CancellationToken.None));
+        var literal = await CatalogRunner.RunOneAsync(connection, transaction, Entry("SELECT 'member@club.example' AS mail"), [], new SqlReportBudget(), false, CancellationToken.None);
+        Assert.Equal("member@club.example", Assert.Single(literal.Rows)[0]);
         var isolated = await CatalogRunner.RunOneAsync(connection, transaction, Entry("SELECT * FROM missing"), [], new SqlReportBudget(), true, CancellationToken.None);
         Assert.NotNull(isolated.Error);
 
