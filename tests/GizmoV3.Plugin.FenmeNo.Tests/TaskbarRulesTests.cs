@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using Gizmo;
 using Gizmo.Server.Services.Repositories;
+using Gizmo.Web.Api.Models;
 using GizmoV3.Plugin.FenmeNo.Services;
 using GizmoV3.Plugin.FenmeNo.Services.TaskbarDeployment;
 
@@ -106,5 +107,31 @@ public sealed class TaskbarRulesTests : IDisposable
         var recover = new NativeTaskbarDeployer(new TaskbarDeploymentStore(directory)).RecoverAsync(pcs, run, CancellationToken.None);
         if (status is null) await Assert.ThrowsAnyAsync<Exception>(() => recover);
         else Assert.Equal(status, (await recover)!.Status);
+    }
+
+    [Fact]
+    public async Task AFailedLaunchEndsTheRunAndRemovesItsFolder()
+    {
+        var connections = new HostConnections();
+        connections.Set(1, true);
+        var pcs = new HostComputerService(Path.Combine(directory, "hosts"), connections);
+        var store = new TaskbarDeploymentStore(directory);
+        var release = new TaskbarRelease("0.6.2", new string('0', 64), Path.Combine(directory, "release.zip"));
+        var result = await new NativeTaskbarDeployer(store).RunAsync(new LaunchFails(pcs), 1, 1, release,
+            new TaskbarSettingsStore(directory).Read(), true, () => true, CancellationToken.None);
+        Assert.Equal(("failed", "deployment_failed"), (result.Status, result.ErrorCode));
+        Assert.Empty(store.Pending());
+        Assert.Empty(Directory.GetDirectories(pcs.MapPath(1, "%TEMP%"), "fenmeno-taskbar-*"));
+    }
+
+    /// <summary>A client PC of the stand-in whose process launch fails.</summary>
+    public sealed class LaunchFails(HostComputerService pc)
+    {
+        public Task FileSystemCreateDirectoryAsync(int hostId, string path, CancellationToken token) => pc.FileSystemCreateDirectoryAsync(hostId, path, token);
+        public Task FileSystemWriteAsync(int hostId, FileSystemOpenModel file, Stream content, CancellationToken token) => pc.FileSystemWriteAsync(hostId, file, content, token);
+        public Task<(Stream Content, string Path, long Length)> FileSystemOpenReadAsync(int hostId, FileSystemOpenModel file, CancellationToken token) => pc.FileSystemOpenReadAsync(hostId, file, token);
+        public Task<bool> FileSystemExistsAsync(int hostId, string path, CancellationToken token) => pc.FileSystemExistsAsync(hostId, path, token);
+        public Task FileSystemDeleteAsync(int hostId, string path, bool recursive, CancellationToken token) => pc.FileSystemDeleteAsync(hostId, path, recursive, token);
+        public Task<SystemProcessCreateResultModel> ProcessCreateAsync(int hostId, SystemProcessCreateModel model, CancellationToken token) => Task.FromException<SystemProcessCreateResultModel>(new IOException("The process did not start."));
     }
 }

@@ -226,7 +226,10 @@ public sealed class NativeTaskbarDeployer
         }
         catch
         {
-            return new TaskbarDeploymentResult("pending", ErrorCode: "pending_outcome");
+            // A launch that failed, or a script that exited without a valid receipt, leaves no
+            // outcome to recover, so the record goes back to "prepare" and the directory is removed.
+            store.SetPending(attempt with { Phase = "prepare" });
+            return new TaskbarDeploymentResult("failed", ErrorCode: "deployment_failed");
         }
     }
 
