@@ -613,7 +613,7 @@ public class MapController : ControllerBase
             {
                 foreach (var cell in cellsValue.EnumerateObject())
                 {
-                    if (cell.Value.TryGetInt32(out var hostId) && rowById.ContainsKey(hostId))
+                    if (cell.Value.ValueKind == JsonValueKind.Number && cell.Value.TryGetInt32(out var hostId) && rowById.ContainsKey(hostId))
                     {
                         cells[cell.Name] = hostId;
                     }

@@ -91,6 +91,14 @@ public sealed class MapTests(HostFixture host)
         Assert.Equal(2, state.GetProperty("reservations").GetProperty("rows")[0].GetProperty("hostId").GetInt32());
     }
 
+    [Fact]
+    public async Task TileStateKeepsOnlyCellsHoldingAVisibleHostId()
+    {
+        await Save("mt-tile", """{"branchId":1,"useMap":true,"hiddenHosts":[23],"layout":{"mapType":"tile","tileMap":{"cols":4,"rows":1,"cells":{"0,0":1,"1,0":"2","2,0":null,"3,0":23}},"canvasWidthPx":800,"canvasHeightPx":400}}""");
+        var cells = (await State("mt-tile")).GetProperty("state").GetProperty("map").GetProperty("tileMap").GetProperty("cells");
+        Assert.Equal(["0,0"], cells.EnumerateObject().Select(c => c.Name));
+    }
+
     [Theory]
     [InlineData(1, 1, "value", 90)]
     [InlineData(1, 3, "unlimited", null)]
