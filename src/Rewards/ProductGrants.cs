@@ -113,5 +113,6 @@ public static class ProductGrantUserPolicy
         bool forMutation) =>
         userGuid != Guid.Empty &&
         expectedBranch > 0 &&
+        recipientBranch == expectedBranch &&
         (!forMutation || (!isDeleted && !isDisabled));
 }

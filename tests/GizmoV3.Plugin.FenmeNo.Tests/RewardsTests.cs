@@ -50,6 +50,7 @@ public sealed class RewardsTests(HostFixture host)
         Assert.True(invalid.Body.GetProperty("knownNoEffect").GetBoolean());
         Error(prefix + "_BRANCH_MISMATCH", HttpStatusCode.Forbidden, await Read(Post(grantId, 4, 2)));
         Error(prefix + "_BRANCH_MISMATCH", HttpStatusCode.Forbidden, await Read(Status(2)));
+        Error(prefix + "_USER_UNAVAILABLE", HttpStatusCode.BadRequest, await Read(Post(grantId, 4, 1)));
         Error(prefix + "_DATABASE_UNSUPPORTED", HttpStatusCode.ServiceUnavailable, await Read(Post(grantId, 1, 1)));
         Error(prefix + "_DATABASE_UNSUPPORTED", HttpStatusCode.ServiceUnavailable, await Read(Status(1)));
 
