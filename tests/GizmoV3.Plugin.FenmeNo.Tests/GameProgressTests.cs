@@ -148,6 +148,33 @@ public sealed class GameProgressTests(HostFixture host) : IDisposable
         await Assert.ThrowsAsync<NotSupportedException>(() => reader.ReadAsync(computer, 7, Source with { Path = "C:/gp/a.json" }, default));
     }
 
+    [Fact]
+    public async Task AnHourRollupCountsTheSamplesOfTheWholeHour()
+    {
+        using var store = new GameProgressStore(Path.Combine(_dir, "gp.sqlite"));
+        var scope = new GameProgressScope(1, 7);
+        // Ten days back, only the hour rollups are still retained, so the read takes them.
+        var hour = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.AddDays(-10).ToUnixTimeSeconds() / 3600 * 3600);
+        Assert.Equal("stored", (await store.ImportAsync(scope, GameProgressRules.Parse(Batch(1, 1, 1)), hour.AddMinutes(1), () => true)).Status);
+        Assert.Equal("stored", (await store.ImportAsync(scope, GameProgressRules.Parse(Batch(1, 2, 2)), hour.AddMinutes(50), () => true)).Status);
+        var point = Assert.Single((await store.ReadSamplesAsync(scope, "dota2", hour, hour.AddHours(1), limit: 1)).Points);
+        Assert.Equal(2, point.Aggregates["kills"].KnownCount);
+    }
+
+    [Fact]
+    public async Task TheAnonymousPostGameSnapshotEndsAVerifiedMatchAndKeepsItsResult()
+    {
+        var example = File.ReadAllText(Path.Combine(GameProgressLabHost.Example, "hosts", "1", "C", "ProgramData", "FenmeNo", "GameProgress", "dota2.json"));
+        var postGame = """{"version":2,"game":"dota2","streamId":"11111111-1111-4111-8111-111111111111","generatedAtUnixMs":1765650120000,"oldestSequence":3,"lastSequence":3,"droppedRecords":0,"records":[{"sequence":3,"segmentId":"22222222-2222-4222-8222-222222222222","observedAtUnixMs":1765650120000,"kind":"sample","diagnosticOnly":true,"eligibleForProduction":false,"snapshot":{"match_observation":{"id":"33333333-3333-4333-8333-333333333333","participant_epoch":"44444444-4444-4444-8444-444444444444","identity_status":"verified_self","lifecycle":"ended","result":"unknown","result_source":"unknown","start_observed":true},"role":"menu_or_unknown","match_id":"7654321","phase":"DOTA_GAMERULES_STATE_POST_GAME","metrics":{}}}]}""";
+        using var store = new GameProgressStore(Path.Combine(_dir, "gp.sqlite"));
+        var scope = new GameProgressScope(1, 7);
+        var now = DateTimeOffset.UtcNow;
+        foreach (var batch in new[] { example, postGame })
+            Assert.Equal("stored", (await store.ImportAsync(scope, GameProgressRules.Parse(System.Text.Encoding.UTF8.GetBytes(batch)), now, () => true)).Status);
+        var match = Assert.Single((await store.ReadMatchesAsync(scope, "dota2", now.AddMinutes(-1), now)).Matches);
+        Assert.Equal(("ended", "win", 3L), (match.Lifecycle, match.Result, match.LastSequence));
+    }
+
     /// <summary>Each case edits the example version 2 spool file; "" leaves it valid.</summary>
     [Theory]
     [InlineData("", "", "")]

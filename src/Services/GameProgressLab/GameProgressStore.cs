@@ -116,9 +116,9 @@ public sealed class GameProgressStore:IDisposable{
   var result=previous?.Result??"unknown";var resultSource=previous?.ResultSource??"unknown";
   // The result is taken only from a verified end observation, and later records never change it.
   if(observation.Lifecycle=="ended"&&verified&&!anonymousDotaEnd){result=observation.Result;resultSource=observation.ResultSource;}
-  // Any unverified record, or the anonymous end snapshot, forces the result back to unknown even
-  // if one was stored before.
-  if(!verified||anonymousDotaEnd){result="unknown";resultSource="unknown";}
+  // Any unverified record forces the result back to unknown even if one was stored before. The
+  // anonymous end snapshot keeps the stored result.
+  if(!verified){result="unknown";resultSource="unknown";}
   // StartObserved and FirstReceivedAt come from the first observation only. Later records cannot
   // claim an observed start.
   var start=previous?.StartObserved??observation.StartObserved;
@@ -295,8 +295,8 @@ private static bool MatchComesBefore(GameProgressMatch m,(long Time,string Strea
    // rebuilt previous one.
    if(target==minute){foreach(var(field,value)in deltas)result.Deltas[field]=Math.Min(1e15,result.Deltas.GetValueOrDefault(field)+value);Touch(result,now,now,observed,stream,segment,gap,mixed);}
    SaveRollup(db,scope,game,60,target,result);SavePart(db,scope,game,1,target,result);}
-  // Each affected hour is rebuilt from at most 60 minute parts. Minutes whose parts have expired
-  // drop out of the rebuilt hour.
+  // Each affected hour is rebuilt from at most 60 minute parts, which are kept for longer than an
+  // hour.
   foreach(var hour in minutes.Select(m=>m/3600000L*3600000L).Distinct()){var result=new RollupData();db.Query("SELECT data_json FROM gp_rollup_parts WHERE branch_id=? AND host_id=? AND game=? AND kind=1 AND bucket>=? AND bucket<? ORDER BY bucket LIMIT 60",1,r=>{MergeRollup(result,JsonSerializer.Deserialize<RollupData>((string)r[0],Json)??throw new IOException("Invalid game progress rollup"));return 0;},ct,scope.BranchId,scope.HostId,game,hour,hour+3600000);SaveRollup(db,scope,game,3600,hour,result);}
  }
  private int SelectRollupPeriod(HostMetricsSqlite db,GameProgressScope scope,string game,DateTimeOffset from,int resolution,CancellationToken ct){
@@ -344,9 +344,9 @@ private static bool MatchComesBefore(GameProgressMatch m,(long Time,string Strea
  }
  private void CleanupRollups(HostMetricsSqlite db,long now){
   foreach(var(period,days)in new[]{(60,Policy.MinuteRetentionDays),(3600,Policy.HourRetentionDays)})db.Execute("DELETE FROM gp_rollups WHERE (branch_id,host_id,game,period,bucket) IN (SELECT branch_id,host_id,game,period,bucket FROM gp_rollups WHERE period=? AND bucket<? ORDER BY bucket LIMIT 1000)",period,now-days*86400000L);
-  // Sample parts are kept for 10 minutes and minute parts for 40. This is long enough to rebuild
+  // Sample parts are kept for 10 minutes and minute parts for 70. This is long enough to rebuild
   // the current minute and hour, and it is why ValidateRollupClock limits backwards clock moves.
-  foreach(var(kind,age)in new[]{(0,10*60000L),(1,10*60000L+30*60000L)})db.Execute("DELETE FROM gp_rollup_parts WHERE (branch_id,host_id,game,kind,bucket) IN (SELECT branch_id,host_id,game,kind,bucket FROM gp_rollup_parts WHERE kind=? AND at<? ORDER BY at LIMIT 1000)",kind,now-age);
+  foreach(var(kind,age)in new[]{(0,10*60000L),(1,10*60000L+60*60000L)})db.Execute("DELETE FROM gp_rollup_parts WHERE (branch_id,host_id,game,kind,bucket) IN (SELECT branch_id,host_id,game,kind,bucket FROM gp_rollup_parts WHERE kind=? AND at<? ORDER BY at LIMIT 1000)",kind,now-age);
  }
  private static void TrimRollupParts(HostMetricsSqlite db,GameProgressScope scope,string game){
   // Per scope, at most 128 sample parts and 72 minute parts are kept. The oldest buckets go first,
