@@ -119,20 +119,16 @@ public static partial class SqlTemplate
         Func<string, string> typeOf)
     {
         var parameters = new List<KeyValuePair<string, object>>();
-        // Names already expanded after IN are recorded so later use of the same list elsewhere can
-        // be rejected.
-        var expanded = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var output = InListRegex().Replace(sql, match =>
         {
             var name = match.Groups["name"].Value;
             if (!values.TryGetValue(name, out var value) || value is not System.Collections.IList list
                 || value is IReadOnlyList<ScheduleWindow>)
                 return match.Value;
-            expanded.Add(name);
 
-            // An empty list becomes IN (NULL), which matches no rows, since IN () is not valid
-            // SQL.
-            if (list.Count == 0) return "IN (NULL)";
+            // An empty list becomes an empty subquery, since IN () is not valid SQL: IN then
+            // matches no rows and NOT IN every row.
+            if (list.Count == 0) return "IN (SELECT NULL WHERE 1 = 0)";
 
             // Integer lists are inlined after Convert.ToInt64, so only digits and a sign reach the
             // SQL text.
@@ -148,10 +144,11 @@ public static partial class SqlTemplate
             }
             return "IN (" + string.Join(", ", names) + ")";
         });
+        // A list name left in the text after expansion, including one also expanded after IN, is
+        // used outside IN and rejected.
         var markers = values.Where(value => !(value.Value is IReadOnlyList<ScheduleWindow>))
             .Where(value => value.Value is System.Collections.IList && value.Value is not string)
-            .Where(value => !expanded.Contains(value.Key)
-                && Regex.IsMatch(output, "(?<!@)@" + Regex.Escape(value.Key) + "\\b", RegexOptions.IgnoreCase))
+            .Where(value => Regex.IsMatch(output, "(?<!@)@" + Regex.Escape(value.Key) + "\\b", RegexOptions.IgnoreCase))
             .Select(pair => pair.Key).FirstOrDefault();
         if (markers is not null)
             throw new FormatException("list parameter @" + markers + " is only allowed after IN");

@@ -46,6 +46,17 @@ public sealed class SqlCatalogTests
         Assert.Throws<FormatException>(() => SqlTemplate.ExpandLists("x = @ids", Bind(entry, """{"ids":[1],"codes":[]}""")!, p => "int"));
     }
 
+    [Fact]
+    public async Task AnEmptyListAfterNotInMatchesEveryRow()
+    {
+        await using var connection = new SqliteConnection("Data Source=:memory:");
+        await connection.OpenAsync();
+        await using var transaction = await connection.BeginTransactionAsync();
+        var entry = Entry("SELECT value FROM json_each('[1,2,3]') WHERE value NOT IN @ids", new SqlCatalog.Param("ids", "int", true, false));
+        var result = await CatalogRunner.RunOneAsync(connection, transaction, entry, Bind(entry, """{"ids":[]}"""), new SqlReportBudget(), false, CancellationToken.None);
+        Assert.Equal(3, result.Rows.Count);
+    }
+
     [Theory]
     [InlineData("int", "\"12\"", 12)]
     [InlineData("bool", "\"1\"", true)]
