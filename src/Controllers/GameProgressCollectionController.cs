@@ -47,9 +47,9 @@ public sealed class GameProgressCollectionController : ControllerBase
         var names = body.EnumerateObject().Select(p => p.Name).Order(StringComparer.Ordinal).ToArray();
         var schema = new[] { "enabled", "expectedRevision", "retainHistory", "schemaVersion" };
         // The checks run after the name check, so GetProperty cannot throw on a missing key; a
-        // non-integer schemaVersion such as 1.5 makes GetInt32 throw rather than return 400.
+        // non-integer schemaVersion such as 1.5 fails TryGetInt32 and returns 400.
         if (!names.SequenceEqual(schema)
-            || body.GetProperty("schemaVersion").ValueKind != JsonValueKind.Number || body.GetProperty("schemaVersion").GetInt32() != 1
+            || body.GetProperty("schemaVersion").ValueKind != JsonValueKind.Number || !body.GetProperty("schemaVersion").TryGetInt32(out var schemaVersion) || schemaVersion != 1
             || body.GetProperty("enabled").ValueKind != JsonValueKind.True && body.GetProperty("enabled").ValueKind != JsonValueKind.False
             || body.GetProperty("expectedRevision").ValueKind != JsonValueKind.String
             || body.GetProperty("retainHistory").ValueKind != JsonValueKind.True && body.GetProperty("retainHistory").ValueKind != JsonValueKind.False)

@@ -359,11 +359,11 @@ public sealed class HostMetricsStore : IDisposable
             using var db = Open();
             var requested = hostIds.ToHashSet();
             var latest = new Dictionary<int, HostMetricSample>();
-            // At most 2048 rows are read, matching the maximum request size. Hosts not requested
-            // are filtered out in memory.
+            // Only the requested hosts are read, at most 2048 rows, matching the maximum request
+            // size.
             foreach (var row in db.Query(
-                "SELECT host_id,json FROM fenmeno_metrics_latest WHERE branch_id=? AND at>=? LIMIT 2048",
-                2, [branchId, _time.GetUtcNow().AddDays(-Policy.RetentionDays).ToUnixTimeMilliseconds()]))
+                "SELECT host_id,json FROM fenmeno_metrics_latest WHERE branch_id=? AND at>=? AND host_id IN (" + string.Join(",", requested.Select(_ => "?")) + ") LIMIT 2048",
+                2, [branchId, _time.GetUtcNow().AddDays(-Policy.RetentionDays).ToUnixTimeMilliseconds(), .. requested.Select(id => (object)id)]))
             {
                 var hostId = Convert.ToInt32(row[0]);
                 if (!requested.Contains(hostId)) continue;

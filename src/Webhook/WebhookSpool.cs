@@ -224,12 +224,12 @@ namespace GizmoV3.Plugin.FenmeNo.Webhook
                 }
                 catch (Exception ex)
                 {
-                    Reject("storage_write_failed");
                     if (DateTime.UtcNow - _lastWarning > TimeSpan.FromMinutes(1))
                     {
                         _logger.LogError(ex, "FenmeNo webhook: durable event admission failed; reconciliation required");
                         _lastWarning = DateTime.UtcNow;
                     }
+                    Reject("storage_write_failed");
                     try
                     {
                         File.Delete(temp);

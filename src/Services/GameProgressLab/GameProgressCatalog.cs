@@ -33,8 +33,8 @@ public static class GameProgressCatalog
     public static bool IsMetric(string? game, string? metric)
     {
         var definition = Find(game);
-        return definition is { Collectable: true } &&
-            definition.Metrics.TryGetValue(metric!, out var scope) &&
+        return definition is { Collectable: true } && metric is not null &&
+            definition.Metrics.TryGetValue(metric, out var scope) &&
             scope.Availability is "available" or "conditional";
     }
 

@@ -113,7 +113,7 @@ public sealed class GameProgressCollector(
                         cycle.Token);
                     if (result.Accepted) accepted++; else failed++;
                 }
-                catch (OperationCanceledException) when (token.IsCancellationRequested)
+                catch (OperationCanceledException) when (cycle.IsCancellationRequested)
                 {
                     throw;
                 }
