@@ -558,7 +558,7 @@ namespace GizmoV3.Plugin.FenmeNo.Webhook
             }
         }
 
-        public (int Archived, int Rejected) ArchiveExported(ArchiveReceipt receipt)
+        public (int Archived, int Retained) ArchiveExported(ArchiveReceipt receipt)
         {
             lock (_gate)
             {
