@@ -71,7 +71,7 @@ public sealed class WebhookArchiveController(ILogger<WebhookArchiveController> l
     {
         // Archiving requires the exact confirmation phrase, the v1 receipt format, and between 1
         // and 1000 receipt items; anything else gets 400 and no lookup happens.
-        if(request?.Confirm!="exported-and-verified"||request.Receipt?.Format!="fenmeno-webhook-quarantine-v1"||request.Receipt.Items==null||request.Receipt.Items.Count<1||request.Receipt.Items.Count>1000)
+        if(request?.Confirm!="exported-and-verified"||request.Receipt?.Format!="fenmeno-webhook-quarantine-v1"||request.Receipt.Items==null||request.Receipt.Items.Count<1||request.Receipt.Items.Count>WebhookLimits.MaxExportEvents)
             return BadRequest(new{error="verified_export_receipt_required",message="Save and verify the complete ZIP, then send its receipt.json and confirm=exported-and-verified"});
         var hook=Find(publicId); if(hook==null)return NotFound(new{error="webhook_not_running"});
         // Only items named in the receipt are considered; the result reports how many were

@@ -42,19 +42,19 @@ namespace GizmoV3.Plugin.FenmeNo.Webhook
 
         public const string ArchiveFormat = "fenmeno-webhook-quarantine-v1";
 
-        private const long MaxEventBytes = 4 * 1024 * 1024;
-        private const long MaxBatchBytes = 8 * 1024 * 1024;
-        private const long MaxArchiveBytes = 32 * 1024 * 1024;
-        private const int MaxArchiveItems = 1000;
+        private const long MaxEventBytes = WebhookLimits.MaxEventBytes;
+        private const long MaxBatchBytes = WebhookLimits.MaxBatchBytes;
+        private const long MaxArchiveBytes = WebhookLimits.MaxExportBytes;
+        private const int MaxArchiveItems = WebhookLimits.MaxExportEvents;
 
         private readonly Lock _gate = new();
 
         public WebhookSpool(
             string directory,
             ILogger logger,
-            long maxBytes = 512L * 1024 * 1024,
-            int maxEvents = 50_000,
-            long minFreeBytes = 512L * 1024 * 1024,
+            long maxBytes = WebhookLimits.MaxStorageBytes,
+            int maxEvents = WebhookLimits.MaxQueuedEvents,
+            long minFreeBytes = WebhookLimits.MinFreeDiskBytes,
             Func<long?>? freeBytes = null)
         {
             _directory = Path.GetFullPath(directory);
