@@ -42,7 +42,7 @@ public class MapController : ControllerBase
     /// Cap on reservation rows fetched. The query takes one more than this so that an overflow can
     /// be detected rather than silently cut off.
     /// </summary>
-    private const int MaxVisibleHostIds = 8192;
+    private const int MaxReservationRows = 8192;
 
     /// <summary>
     /// Only these layout fields reach the public page. Any other field stored in a layout item is
@@ -393,7 +393,7 @@ public class MapController : ControllerBase
         // so none of those are queried for them.
         var hidden = page.HiddenHosts.ToHashSet();
         var visibleRows = hosts.Where(h => !hidden.Contains(h.Id)).ToList();
-        var mineIds = visibleRows.Select(h => h.Id).ToHashSet();
+        var visibleIds = visibleRows.Select(h => h.Id).ToHashSet();
 
         IEnumerable<HostStatusModel> models;
         try
@@ -410,11 +410,11 @@ public class MapController : ControllerBase
 
         // If status contains several entries for one host, the first one is used.
         var statusById = models
-            .Where(s => mineIds.Contains(s.HostId))
+            .Where(s => visibleIds.Contains(s.HostId))
             .GroupBy(s => s.HostId)
             .ToDictionary(g => g.Key, g => g.First());
 
-        var remaining = await RemainingByHostAsync(provider, usageTime, logger, page.BranchId, mineIds, cancellationToken);
+        var remaining = await RemainingByHostAsync(provider, usageTime, logger, page.BranchId, visibleIds, cancellationToken);
         // One host whose remaining time could not be measured fails the whole state, so a screen
         // never shows a partial time table.
         if (remaining.Values.Any(value => value.State == "unknown"))
@@ -425,7 +425,7 @@ public class MapController : ControllerBase
         var reservations = await TvReservationsAsync(
             page,
             provider,
-            mineIds,
+            visibleIds,
             groups.ToDictionary(group => group.Id, group => group.Name ?? ""),
             logger,
             cancellationToken);
@@ -531,9 +531,9 @@ public class MapController : ControllerBase
                 })
                 .ToListAsync(token);
 
-            // The query fetched MaxVisibleHostIds + 1 rows, so reaching that count means the
+            // The query fetched MaxReservationRows + 1 rows, so reaching that count means the
             // result was cut. It is reported as unavailable instead of as an incomplete list.
-            if (rows.Count > MaxVisibleHostIds)
+            if (rows.Count > MaxReservationRows)
             {
                 return new("unavailable", []);
             }
@@ -588,7 +588,7 @@ public class MapController : ControllerBase
                 .AddMinutes(row.Reservation.Duration) > utcNow)
             .OrderBy(row => row.Reservation.Date)
             .ThenBy(row => row.Host.Number)
-            .Take(MaxVisibleHostIds + 1);
+            .Take(MaxReservationRows + 1);
 
     private static object MapView(MapPage page, IReadOnlyDictionary<int, HostView> rowById)
     {

@@ -142,12 +142,12 @@ public sealed class ClubMapReader : IDisposable
             items.Add(clean);
         }
         JsonObject? tile = null;
-        if (map["tileMap"] is JsonObject source_tile)
+        if (map["tileMap"] is JsonObject sourceTile)
         {
-            var cols = Integer(source_tile["cols"]); var rows = Integer(source_tile["rows"]);
+            var cols = Integer(sourceTile["cols"]); var rows = Integer(sourceTile["rows"]);
             // The grid is at most 200 by 200 cells, which matches the cap of 40,000 cell entries.
             if (cols is not (>= 1 and <= 200) || rows is not (>= 1 and <= 200)
-                || source_tile["cells"] is not JsonObject sourceCells || sourceCells.Count > 40000)
+                || sourceTile["cells"] is not JsonObject sourceCells || sourceCells.Count > 40000)
                 throw new ClubMapUnavailableException("map_response_invalid");
             JsonObject cells = [];
             foreach (var (key, value) in sourceCells)
@@ -162,7 +162,7 @@ public sealed class ClubMapReader : IDisposable
                 if (Integer(value) is { } hostId && hosts.Contains(hostId)) cells[key] = hostId;
             }
             tile = new JsonObject { ["cols"] = cols, ["rows"] = rows, ["cells"] = cells };
-            var tileAmbient = Ambient(source_tile["ambient"]);
+            var tileAmbient = Ambient(sourceTile["ambient"]);
             if (tileAmbient != null) tile["ambient"] = tileAmbient;
         }
         // A tile map must include tileMap. A free map may carry one or omit it.

@@ -69,13 +69,13 @@ public sealed class TvAppearance
                 // A colon at index 0 means an empty property name, and -1 means no colon at all.
                 if (separator < 1) return false;
                 var property = declaration[..separator].Trim().ToLowerInvariant();
-                var value2 = declaration[(separator + 1)..].Trim();
+                var propertyValue = declaration[(separator + 1)..].Trim();
                 // Values are limited to a narrow character set, and url, image-set, expression,
                 // behavior and binding are refused in any case, which blocks external resource
                 // loads.
-                if (!Properties.Contains(property) || value2.Length is > 300 or 0 ||
-                    !Regex.IsMatch(value2, @"^[a-zA-Z0-9#.,()%+\- '""!]+$") ||
-                    Regex.IsMatch(value2, @"url|image-set|expression|behavior|binding", RegexOptions.IgnoreCase))
+                if (!Properties.Contains(property) || propertyValue.Length is > 300 or 0 ||
+                    !Regex.IsMatch(propertyValue, @"^[a-zA-Z0-9#.,()%+\- '""!]+$") ||
+                    Regex.IsMatch(propertyValue, @"url|image-set|expression|behavior|binding", RegexOptions.IgnoreCase))
                     return false;
             }
             position = rule.Index + rule.Length;
