@@ -55,7 +55,7 @@ public sealed class MapStateCache
     private int SnapshotAge(Snapshot snapshot) =>
         (int)Math.Clamp(Age(snapshot.ProducedAt).TotalMilliseconds, 0, Math.Min(
             30000,
-            2147483647));
+            int.MaxValue));
     // Version is part of snapshot identity, so an upgraded build never serves a
     // snapshot cached with an older response shape.
     private string CacheKey(MapStateKey key) =>

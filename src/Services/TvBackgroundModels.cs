@@ -27,8 +27,7 @@ public sealed class TvImage
     public bool IsValid()
     {
         // Any other fit value, including the empty default, makes the image invalid.
-        var fit = Fit is "contain" or "cover";
-        return fit && Url is not null && MediaUrl.IsMatch(Url);
+        return Fit is "contain" or "cover" && Url is not null && MediaUrl.IsMatch(Url);
     }
 }
 
