@@ -61,10 +61,10 @@ public sealed class NativeTimeGrant : ITimeGrantNative
             .SingleOrDefaultAsync(r => r.Id == values.RegisterId && !r.IsDeleted, cancellationToken);
         if (register == null || register.BranchId != request.BranchId)
             throw new TimeGrantException("TIME_GRANT_BRANCH_MISMATCH", 403);
-        var routedBranch = _shifts.User?.FindFirst("branchId")?.Value;
+        var tokenBranch = _shifts.User?.FindFirst("branchId")?.Value;
         // A branchId claim that is present but not an integer, or names another branch, is refused
         // just like a register in the wrong branch.
-        if (routedBranch != null && (!int.TryParse(routedBranch, out var rb) || rb != register.BranchId))
+        if (tokenBranch != null && (!int.TryParse(tokenBranch, out var tokenBranchId) || tokenBranchId != register.BranchId))
             throw new TimeGrantException("TIME_GRANT_BRANCH_MISMATCH", 403);
 
         var beneficiary = await db.Set<UserMember>().AsNoTracking()
@@ -111,15 +111,15 @@ public sealed class NativeTimeGrant : ITimeGrantNative
             command.CommandTimeout = 15;
             // A missing, non-Guid or empty service_broker_guid gives no stable identity, so the
             // grant is refused with 503.
-            if (await command.ExecuteScalarAsync(cancellationToken) is not Guid databaseIdentity ||
-                databaseIdentity == Guid.Empty)
+            if (await command.ExecuteScalarAsync(cancellationToken) is not Guid brokerGuid ||
+                brokerGuid == Guid.Empty)
                 throw new TimeGrantException("TIME_GRANT_DATABASE_IDENTITY_UNAVAILABLE", 503);
 
             // The identity combines server, database name and the Service Broker GUID, so a
             // restored copy under the same name or a different server yields a different hash than
             // the one recorded in the journal scope.
             return TimeGrantRequest.Hash("gizmo-db.v1\n" + connection.DataSource + "\n" +
-                connection.Database + "\n" + databaseIdentity.ToString("D"));
+                connection.Database + "\n" + brokerGuid.ToString("D"));
         }
         finally
         {

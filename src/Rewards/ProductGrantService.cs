@@ -11,8 +11,8 @@ public sealed class ProductGrantService
         if (!request.IsValid) throw new ProductGrantException("PRODUCT_GRANT_INVALID_REQUEST", 400, true);
         // While a module update holds the gate, Enter yields no lease and the grant is refused
         // with 503.
-        using var _updateLease = updateGate?.Enter();
-        if (updateGate is not null && _updateLease is null) throw new ProductGrantException("PRODUCT_GRANT_MODULE_UPDATING", 503, true);
+        using var updateLease = updateGate?.Enter();
+        if (updateGate is not null && updateLease is null) throw new ProductGrantException("PRODUCT_GRANT_MODULE_UPDATING", 503, true);
         var acceptanceRelevantEffectPossible = false;
         var acceptanceCorrelationEstablished = false;
         try

@@ -21,8 +21,8 @@ public sealed class TimeGrantService(ITimeGrantLedger ledger, ITimeGrantNative n
         }
 
         if (!request.IsValid) throw new TimeGrantException("TIME_GRANT_INVALID_REQUEST", 400, true);
-        var accepted = false;
-        var inoperative = false;
+        var acceptanceRelevantEffectPossible = false;
+        var acceptanceCorrelationEstablished = false;
         try
         {
             // The lease spans validation and the native call.
@@ -75,7 +75,7 @@ public sealed class TimeGrantService(ITimeGrantLedger ledger, ITimeGrantNative n
             }
             // From here on, a failure may follow native work, and the outer handlers treat it that
             // way.
-            accepted = true;
+            acceptanceRelevantEffectPossible = true;
             var revalidated = await _native.ValidateScopeAsync(request, true, cancellationToken);
             // The scope must not drift between the first validation and the one that precedes
             // native work. Only identity and user are compared.
@@ -83,12 +83,12 @@ public sealed class TimeGrantService(ITimeGrantLedger ledger, ITimeGrantNative n
                 throw new TimeGrantException("TIME_GRANT_SCOPE_CHANGED", 409, false);
             prepared = prepared with { Scope = revalidated };
             _ledger.Write(prepared);
-            var cartLocator = Guid.Empty;
+            var cartId = Guid.Empty;
             var acceptingPersisted = false;
             TimeGrantReceipt? receipt = null;
             try
             {
-                cartLocator = await _native.PrepareCartAsync(prepared, cancellationToken);
+                cartId = await _native.PrepareCartAsync(prepared, cancellationToken);
                 await _native.ValidateCartScopeAsync(prepared, cancellationToken);
                 // This is the last point where the caller's cancellation is honoured before
                 // "accepting" is written.
@@ -97,12 +97,12 @@ public sealed class TimeGrantService(ITimeGrantLedger ledger, ITimeGrantNative n
                 prepared = prepared with { Phase = "accepting" };
                 _ledger.Write(prepared);
                 acceptingPersisted = true;
-                inoperative = true;
+                acceptanceCorrelationEstablished = true;
                 // The accept runs on its own two-minute window, not the caller's token. Once
                 // "accepting" is persisted, the caller's cancellation cannot stop the accept
                 // partway.
                 using var acceptWindow = new CancellationTokenSource(TimeSpan.FromMinutes(2));
-                try { await _native.AcceptAsync(cartLocator, acceptWindow.Token); }
+                try { await _native.AcceptAsync(cartId, acceptWindow.Token); }
                 // The outcome of the accept is not known here; the reconcile below decides it.
                 catch { }
                 // The reconcile also ignores the caller's token and is capped at 30 seconds, so a
@@ -132,9 +132,9 @@ public sealed class TimeGrantService(ITimeGrantLedger ledger, ITimeGrantNative n
                 // The cart is discarded on every path once it was prepared, including success.
                 // Discard failures are swallowed so they cannot replace the outcome already
                 // decided.
-                if (cartLocator != Guid.Empty)
+                if (cartId != Guid.Empty)
                 {
-                    try { await _native.DiscardCartAsync(cartLocator); } catch { }
+                    try { await _native.DiscardCartAsync(cartId); } catch { }
                 }
             }
             return receipt!;
@@ -143,12 +143,12 @@ public sealed class TimeGrantService(ITimeGrantLedger ledger, ITimeGrantNative n
         {
             // Once a native effect may exist, a same-request replay of an uncertain outcome must revisit reconcile
             // rather than be rejected fresh.
-            if (accepted && !inoperative && !exception.KnownNoEffect)
+            if (acceptanceRelevantEffectPossible && !acceptanceCorrelationEstablished && !exception.KnownNoEffect)
                 throw new TimeGrantException(exception.Code, exception.StatusCode, true);
             throw;
         }
         catch (OperationCanceledException) { throw; }
-        catch { throw new TimeGrantException("TIME_GRANT_STORAGE_UNAVAILABLE", 503, accepted && !inoperative); }
+        catch { throw new TimeGrantException("TIME_GRANT_STORAGE_UNAVAILABLE", 503, acceptanceRelevantEffectPossible && !acceptanceCorrelationEstablished); }
     }
 
     public async Task<TimeGrantReceipt> StatusAsync(TimeGrantRequest request, CancellationToken cancellationToken)
