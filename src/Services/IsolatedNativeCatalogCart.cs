@@ -41,7 +41,7 @@ public static class IsolatedNativeCatalogCart
   MethodInfo Method(string name,params Type[] arguments)=>Type.GetMethod(name,Instance,null,arguments,null)??throw new NotSupportedException("Unsupported native price ABI.");
   FieldInfo Field(string name,Type expected){var value=Type.GetField(name,Instance);if(value?.FieldType!=expected)throw new NotSupportedException("Unsupported native price ABI.");return value;}
  }
- static object? Read(object value,string name)=>value.GetType().GetProperty(name,Instance)?.GetValue(value); static void Write(object value,string name,object? property)=>value.GetType().GetProperty(name,Instance)!.SetValue(value,property);
+ static object? Read(object target,string name)=>target.GetType().GetProperty(name,Instance)?.GetValue(target); static void Write(object target,string name,object? value)=>target.GetType().GetProperty(name,Instance)!.SetValue(target,value);
  /// <summary>
  /// This captures the refresh token source before the call. If the call replaces it, the captured
  /// one is disposed so the replaced source is not left undisposed.

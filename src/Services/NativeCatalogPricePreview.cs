@@ -131,10 +131,10 @@ public sealed class NativeCatalogPricePreview : ICatalogPriceNative
     private async Task<bool> ScopeStillActiveAsync(CatalogPriceScope scope, CancellationToken cancellationToken)
     {
         using var db = _provider.GetDbNonProxyContext();
-        var session = await db.Sessions.AsNoTracking()
+        var sessionActive = await db.Sessions.AsNoTracking()
             .AnyAsync(s => s.Id == scope.SessionId && s.UserId == scope.UserId && s.State == GizmoDALModelTypes.SessionTypes.UserSessionState.Active &&
                 s.HostId == scope.HostId && s.BranchId == scope.BranchId, cancellationToken);
-        return session && await db.UsersMember.AsNoTracking().AnyAsync(u => u.Id == scope.UserId && !u.IsDeleted && !u.IsDisabled && u.UserGroupId == scope.UserGroupId, cancellationToken);
+        return sessionActive && await db.UsersMember.AsNoTracking().AnyAsync(u => u.Id == scope.UserId && !u.IsDeleted && !u.IsDisabled && u.UserGroupId == scope.UserGroupId, cancellationToken);
     }
 
     private static CartEntryProductModel Entry(CartStateModel state, int userId, int productId)
