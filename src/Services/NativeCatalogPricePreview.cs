@@ -223,7 +223,7 @@ public sealed class NativeCatalogPricePreview : ICatalogPriceNative
             {
                 // Under And the points come from the cart's points total in the money pricing. No
                 // separate points pass is made.
-                effectivePoints = model.PointsPrice == null ? (int?)null : baseState.PointsTotal;
+                effectivePoints = model.PointsPrice == null ? null : baseState.PointsTotal;
             }
             else if (basePoints is > 0)
             {

@@ -45,7 +45,7 @@ public sealed class PortalCatalogPrices : IDisposable
     {
         // A batch holds 1 to 24 distinct positive ids; anything else is rejected before any lock
         // or quote.
-        if(ids.Count is <1 or >24||ids.Any(id=>id<=0)||ids.Distinct().Count()!=ids.Count)throw new ArgumentException("Invalid portal price batch.");
+        if(ids.Count is <1 or >ClientCatalogPrices.MaxProducts||ids.Any(id=>id<=0)||ids.Distinct().Count()!=ids.Count)throw new ArgumentException("Invalid portal price batch.");
         // At most two batches run at once; a caller waiting over 100 ms is refused as busy rather
         // than queued.
         var products=new List<PortalProductPrice>();var unavailable=new List<int>();if(!await _gate.WaitAsync(TimeSpan.FromMilliseconds(100),token))throw new CatalogPriceBusyException();
