@@ -40,7 +40,7 @@ public sealed class HostMetricsSafetyState
                 // when a profile is unknown, when a pending id is not 32 hex digits, when a reason
                 // has no pending run, or when its id is a duplicate.
                 if (host.HostId < 1 || host.ScopeRevision < 0 || host.ScopeRevision > document.Revision ||
-                    host.Profile is not null && !IsProfile(host.Profile) || host.Pending is { } check && (!IsProfile(check.Profile) || !Guid.TryParseExact(check.Id, "N", out _)) ||
+                    host.Profile is not null && !IsProfile(host.Profile) || host.Pending is { } pending && (!IsProfile(pending.Profile) || !Guid.TryParseExact(pending.Id, "N", out _)) ||
                     host.Reason is not null && host.Pending is null || !_hosts.TryAdd(host.HostId, host))
                     throw new InvalidDataException("Invalid safety host.");
             }

@@ -272,9 +272,9 @@ public sealed class HostMetricsStore : IDisposable
             var now = _time.GetUtcNow();
             var rolled = from < now.AddHours(-Policy.DetailRetentionHours);
             var period = rolled ? Policy.RollupSeconds : 30;
-            var notice = rolled ? "exclude_overlapping_rollup_buckets" : "raw_samples";
+            var boundaryPolicy = rolled ? "exclude_overlapping_rollup_buckets" : "raw_samples";
             // An empty host list returns without opening the database.
-            if (hostIds.Count == 0) return new([], period, notice);
+            if (hostIds.Count == 0) return new([], period, boundaryPolicy);
             using var db = Open();
             var retentionCutoff = now.AddDays(-Policy.RetentionDays).ToUnixTimeMilliseconds();
             var fromMs = Math.Max(from.ToUnixTimeMilliseconds(), retentionCutoff);
@@ -342,7 +342,7 @@ public sealed class HostMetricsStore : IDisposable
                 try { db.Execute("ROLLBACK"); } catch { }
                 throw;
             }
-            return new(rows, period, notice);
+            return new(rows, period, boundaryPolicy);
         }
         finally { _gate.Release(); }
     }

@@ -148,13 +148,13 @@ public sealed class NativeHostMetricsReader
                 {
                     Path = output, Mode = FileMode.Open, Share = FileShare.Read
                 }, sampleToken]);
-            if (openResult is not ITuple stream || stream.Length != 3 || stream[0] is not Stream data)
+            if (openResult is not ITuple tuple || tuple.Length != 3 || tuple[0] is not Stream data)
                 throw new InvalidDataException("Invalid native sample stream.");
             await using (data)
             {
                 // The reported length must be 2 to 65536 bytes; it sizes the buffer, and
                 // ReadExactlyAsync fails if the stream holds fewer bytes.
-                if (stream[2] is not long length || length is < 2 or > MaximumSampleBytes)
+                if (tuple[2] is not long length || length is < 2 or > MaximumSampleBytes)
                     throw new InvalidDataException("Hardware sample exceeds the response limit.");
                 var bytes = new byte[length];
                 await data.ReadExactlyAsync(bytes, sampleToken);
