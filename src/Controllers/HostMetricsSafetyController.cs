@@ -33,7 +33,7 @@ public sealed class HostMetricsSafetyController(
         // The request is rejected before any pause is attempted: null list, more than 2048
         // entries, ids below 1, unknown profiles or duplicate ids. This shape check ignores id 0
         // and int.MaxValue.
-        if (hosts is null || hosts.Length > 2_048
+        if (hosts is null || hosts.Length > HostMetricsSafetyState.MaximumHosts
             || hosts.Any(h => h.HostId < 1 || !HostMetricsSafetyState.IsProfile(h.Profile))
             || hosts.Select(h => h.HostId).Distinct().Count() != hosts.Length)
         {

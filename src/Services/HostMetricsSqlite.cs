@@ -31,7 +31,7 @@ internal sealed class HostMetricsSqlite : IDisposable
         using Statement statement = Prepare(sql, values);
         // Execute takes a single step, so only the first row of a row-returning statement is
         // produced. A statement that returns no rows finishes with Done.
-        int result = _api.Step(statement.Handle); if (result is not (Row or Done)) throw new IOException(Error());
+        if (_api.Step(statement.Handle) is not (Row or Done)) throw new IOException(Error());
     }
     public List<object[]> Query(string sql, int columns, params object[] values)
         => Query(sql, columns, row => row, CancellationToken.None, values);
