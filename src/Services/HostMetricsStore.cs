@@ -158,8 +158,8 @@ public sealed class HostMetricsStore : IDisposable
                         [branchId, hostId, at, .. values]);
                     // Rollup buckets are aligned to whole multiples of the rollup length. With
                     // RollupSeconds 300 the bucket is 300000 ms, so a sample at 1,000,123,456 ms
-                    // lands in the bucket starting at 1,000,200,000 - 76,544 = 999,900,000... more
-                    // simply, 1,000,123,456 / 300000 = 3333 and 3333 * 300000 = 999,900,000.
+                    // lands in the bucket starting at 999,900,000: 1,000,123,456 / 300000 = 3333 and
+                    // 3333 * 300000 = 999,900,000.
                     var bucket = at / (Policy.RollupSeconds * 1000L) * (Policy.RollupSeconds * 1000L);
                     List<string> roll = ["branch_id", "host_id", "at", "first_at", "last_at"];
                     List<object?> rollValues = [branchId, hostId, bucket, at, at];
