@@ -98,7 +98,7 @@ public sealed class NativeDispatcher : IDisposable
         if (remaining <= TimeSpan.Zero) return ConnectorResponse.Fail(request.Id, 504, "deadline_exceeded");
         // The budget is the smaller of the time left and 30 seconds. With 45 seconds left, the
         // call is cut at 30.
-        budget.CancelAfter(remaining < TimeSpan.FromSeconds(30) ? remaining : TimeSpan.FromSeconds(30));
+        budget.CancelAfter(remaining < TimeSpan.FromSeconds(ConnectorLimits.MaxRequestSeconds) ? remaining : TimeSpan.FromSeconds(ConnectorLimits.MaxRequestSeconds));
         try
         {
         using var message = new HttpRequestMessage(content is null ? HttpMethod.Get : HttpMethod.Post, path) { Content = content };
@@ -108,7 +108,7 @@ public sealed class NativeDispatcher : IDisposable
         if (!result.IsSuccessStatusCode) return ConnectorResponse.Fail(request.Id, status, "native_error");
         // A declared length over the cap fails before any reading. The cap is 1 MiB minus 1 KiB,
         // which is 1047552 bytes, leaving room for the response envelope.
-        if (result.Content.Headers.ContentLength > 1024 * 1024 - 1024) return ConnectorResponse.Fail(request.Id, 502, "reply_too_large");
+        if (result.Content.Headers.ContentLength > ConnectorLimits.MaxReplyBytes - 1024) return ConnectorResponse.Fail(request.Id, 502, "reply_too_large");
         await using Stream stream = await result.Content.ReadAsStreamAsync(budget.Token).ConfigureAwait(false);
         using var body = new MemoryStream();
         byte[] buffer = new byte[8192];
@@ -116,7 +116,7 @@ public sealed class NativeDispatcher : IDisposable
         {
             // Bodies are also counted while reading, because Content-Length may be absent or
             // wrong.
-            if (body.Length + read > 1024 * 1024 - 1024)
+            if (body.Length + read > ConnectorLimits.MaxReplyBytes - 1024)
                 return ConnectorResponse.Fail(request.Id, 502, "reply_too_large");
             body.Write(buffer, 0, read);
         }
@@ -139,7 +139,7 @@ public sealed class NativeDispatcher : IDisposable
         else data = parsed.RootElement.Clone();
         var reply = ConnectorResponse.Success(request.Id, status, data);
         // The serialized reply is held to a full 1 MiB after the envelope is added.
-        return reply.ToUtf8().Length <= 1024 * 1024 ? reply : ConnectorResponse.Fail(request.Id, 502, "reply_too_large");
+        return reply.ToUtf8().Length <= ConnectorLimits.MaxReplyBytes ? reply : ConnectorResponse.Fail(request.Id, 502, "reply_too_large");
         }
         catch (OperationCanceledException) { return ConnectorResponse.Fail(request.Id, cancellationToken.IsCancellationRequested ? 499 : 504, cancellationToken.IsCancellationRequested ? "cancelled" : "deadline_exceeded"); }
         catch { return ConnectorResponse.Fail(request.Id, 502, "native_unavailable"); }

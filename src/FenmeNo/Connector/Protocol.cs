@@ -19,7 +19,7 @@ public sealed record ConnectorRequest(
     {
         request = null;
         // Input over 64 KiB is refused before parsing.
-        if (data.Length > 64 * 1024) return false;
+        if (data.Length > ConnectorLimits.MaxRequestBytes) return false;
         try
         {
             using var document = JsonDocument.Parse(data, new JsonDocumentOptions { MaxDepth = 16 });
