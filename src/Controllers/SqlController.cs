@@ -51,9 +51,9 @@ public class SqlController(IGizmoDbContextProviderConcrete provider, ILogger<Sql
       {
         maxQueriesPerBatch = 50,
         maxRowsPerQuery = 100000,
-        maximumPayloadBytesPerReport = 32L * 1024 * 1024,
-        maximumDatabasePayloadBytesPerPackage = 64L * 1024 * 1024,
-        maximumActiveReports = 2
+        maximumPayloadBytesPerReport = SqlReportBudget.MaxMaterializedBytes,
+        maximumDatabasePayloadBytesPerPackage = SqlReportBudget.MaxResponseBytes,
+        maximumActiveReports = SqlReportBudget.MaxConcurrentReports
       },
       overrideErrors = SqlCatalog.OverrideErrors.Count > 0 ? SqlCatalog.OverrideErrors : null,
       queries = SqlCatalog.Entries.Values
