@@ -43,7 +43,7 @@ public class SessionsController : ControllerBase
 
         var total = Stopwatch.GetTimestamp();
 
-        List<SessionRow> handed;
+        List<SessionRow> rows;
 
         // Rows are fully loaded before the context is disposed, so the parallel work below never
         // touches the context.
@@ -52,7 +52,7 @@ public class SessionsController : ControllerBase
             db.ChangeTracker.QueryTrackingBehavior = QueryTrackingBehavior.NoTracking;
 
             // The inner join drops any session whose host row is missing.
-            handed = await (
+            rows = await (
                     from session in db.Sessions
                     join host in db.Hosts on session.HostId equals host.Id
                     where session.BranchId == branchId.Value
@@ -69,7 +69,7 @@ public class SessionsController : ControllerBase
 
         // Each task writes only its own index, so the output order matches the query order
         // whatever order the tasks finish in.
-        var results = new object[handed.Count];
+        var results = new object[rows.Count];
 
         // A null value falls back to 8. Otherwise the value is clamped, so 0 becomes 1 and 100
         // becomes 32.
@@ -77,7 +77,7 @@ public class SessionsController : ControllerBase
 
         using var slots = new SemaphoreSlim(width);
 
-        var work = handed.Select(async (row, index) =>
+        var work = rows.Select(async (row, index) =>
         {
             // If cancellation fires here, the wait throws before the try block, so Release is
             // never called for a slot that was never taken.
@@ -111,8 +111,8 @@ public class SessionsController : ControllerBase
             count = results.Length,
             concurrency = width,
 
-            maxPlayerElapsedMs = handed.Count == 0 ? 0 : handed.Max(row => row.ElapsedMs),
-            sumPlayerElapsedMs = handed.Sum(row => row.ElapsedMs),
+            maxPlayerElapsedMs = rows.Count == 0 ? 0 : rows.Max(row => row.ElapsedMs),
+            sumPlayerElapsedMs = rows.Sum(row => row.ElapsedMs),
 
             sessions = results,
         });

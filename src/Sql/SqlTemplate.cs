@@ -146,12 +146,12 @@ public static partial class SqlTemplate
         });
         // A list name left in the text after expansion, including one also expanded after IN, is
         // used outside IN and rejected.
-        var markers = values.Where(value => !(value.Value is IReadOnlyList<ScheduleWindow>))
+        var misplaced = values.Where(value => !(value.Value is IReadOnlyList<ScheduleWindow>))
             .Where(value => value.Value is System.Collections.IList && value.Value is not string)
             .Where(value => Regex.IsMatch(output, "(?<!@)@" + Regex.Escape(value.Key) + "\\b", RegexOptions.IgnoreCase))
             .Select(pair => pair.Key).FirstOrDefault();
-        if (markers is not null)
-            throw new FormatException("list parameter @" + markers + " is only allowed after IN");
+        if (misplaced is not null)
+            throw new FormatException("list parameter @" + misplaced + " is only allowed after IN");
         // Strings are IEnumerable but stay scalar; list and schedule values are never passed as
         // plain parameters.
         parameters.AddRange(values.Where(value => !(value.Value is IReadOnlyList<ScheduleWindow>))
