@@ -49,7 +49,7 @@ namespace GizmoV3.Plugin.FenmeNo
             // Same pattern as the bridge: one coordinator instance serves both injection and
             // background execution.
             services.AddHostedService(provider => provider.GetRequiredService<Services.TaskbarDeployment.TaskbarDeploymentCoordinator>());
-#pragma warning disable S1075 // BOUNDED: both JSON files are plugin-owned config inside the process-controlled plugin directory.
+#pragma warning disable S1075 // Both JSON files are plugin-owned config inside the process-controlled plugin directory.
             services.AddSingleton(_ => GameProgressLabOptions.Load(Path.Combine(PathHelper.PluginDir, "fenmeno-game-progress-lab.local.json")));
             // The collection control's default enabled state comes from the loaded options, so the
             // options file is read first.
