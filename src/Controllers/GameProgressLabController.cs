@@ -111,9 +111,9 @@ public sealed class GameProgressLabController : Microsoft.AspNetCore.Mvc.Control
         // still ends now.
         return Read(hostId, game, async delegate (GameProgressScope scope, CancellationToken ct)
         {
-            DateTimeOffset dateTimeOffset = to ?? DateTimeOffset.UtcNow;
-            DateTimeOffset dateTimeOffset2 = from ?? dateTimeOffset.AddHours(-1.0);
-            GameProgressSamples data = await _store.ReadSamplesAsync(scope, game, dateTimeOffset2, dateTimeOffset, limit, metric, ct);
+            DateTimeOffset end = to ?? DateTimeOffset.UtcNow;
+            DateTimeOffset start = from ?? end.AddHours(-1.0);
+            GameProgressSamples data = await _store.ReadSamplesAsync(scope, game, start, end, limit, metric, ct);
             return Ok(data);
         }, token);
     }
@@ -134,8 +134,8 @@ public sealed class GameProgressLabController : Microsoft.AspNetCore.Mvc.Control
         return Read(hostId, game, async delegate (GameProgressScope scope, CancellationToken ct)
         {
             // Matches default to a 24-hour window ending at "to", or at now when "to" is absent.
-            DateTimeOffset dateTimeOffset = to ?? DateTimeOffset.UtcNow;
-            GameProgressMatches data = await _store.ReadMatchesAsync(scope, game, from ?? dateTimeOffset.AddHours(-24.0), dateTimeOffset, new GameProgressMatchFilter
+            DateTimeOffset end = to ?? DateTimeOffset.UtcNow;
+            GameProgressMatches data = await _store.ReadMatchesAsync(scope, game, from ?? end.AddHours(-24.0), end, new GameProgressMatchFilter
             {
                 Modes = modes,
                 Maps = maps,

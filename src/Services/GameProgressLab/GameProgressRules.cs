@@ -123,17 +123,17 @@ public static class GameProgressRules
             throw new FormatException("game_progress_match_mode_result");
     }
 
-    private static void ValidateSnapshot(string game, GameProgressSnapshot state) {
+    private static void ValidateSnapshot(string game, GameProgressSnapshot snapshot) {
         var definition = GameProgressCatalog.Find(game);
         // The metric cap allows every catalog metric plus every legacy name at once.
-        if (state == null || !Roles.Contains(state.Role) || !Contexts.Contains(state.Context) || !Accounting.Contains(state.AccountingStatus) || state.Metrics == null || state.Metrics.Count > definition.Metrics.Count + LegacyMetrics.Count || state.States == null || state.States.Count > 16 || state.Entities == null || state.Entities.Count > 56)
+        if (snapshot == null || !Roles.Contains(snapshot.Role) || !Contexts.Contains(snapshot.Context) || !Accounting.Contains(snapshot.AccountingStatus) || snapshot.Metrics == null || snapshot.Metrics.Count > definition.Metrics.Count + LegacyMetrics.Count || snapshot.States == null || snapshot.States.Count > 16 || snapshot.Entities == null || snapshot.Entities.Count > 56)
             throw new FormatException("game_progress_snapshot");
-        if (state.MatchId is not null && !MatchId.IsMatch(state.MatchId))
+        if (snapshot.MatchId is not null && !MatchId.IsMatch(snapshot.MatchId))
             throw new FormatException("game_progress_match");
-        foreach (var optional in new[] { state.Phase, state.GameMode, state.MapName, state.Hero, state.Team, state.MatchWinner, state.RoundWinner })
+        foreach (var optional in new[] { snapshot.Phase, snapshot.GameMode, snapshot.MapName, snapshot.Hero, snapshot.Team, snapshot.MatchWinner, snapshot.RoundWinner })
             if (optional is not null && !Identifier.IsMatch(optional))
                 throw new FormatException("game_progress_identifier");
-        foreach (var (name, value) in state.Metrics) {
+        foreach (var (name, value) in snapshot.Metrics) {
             if (!definition.Metrics.TryGetValue(name, out var meta)) {
                 if (value is not null || !LegacyMetrics.Contains(name))
                     throw new FormatException("game_progress_metric");
@@ -141,7 +141,7 @@ public static class GameProgressRules
             }
             ValidateNumber(meta, value);
         }
-        foreach (var (name, text) in state.States) {
+        foreach (var (name, text) in snapshot.States) {
             // Runs of 16 or more digits are refused in state text, alongside the catalog length
             // and value list.
             if (!definition.States.TryGetValue(name, out var meta) || text is not null && (!Identifier.IsMatch(text) || text.Length > meta.MaximumLength || Regex.IsMatch(text, @"\d{16,}") || meta.Values is not null && !meta.Values.Contains(text)))
@@ -151,7 +151,7 @@ public static class GameProgressRules
         // against its own item limit.
         var keys = new HashSet<(string Kind, int Slot)>();
         var counts = new Dictionary<string, int>(StringComparer.Ordinal);
-        foreach (var entity in state.Entities) {
+        foreach (var entity in snapshot.Entities) {
             // Entity ids get the same long-digit-run refusal as state text.
             if (entity == null || !definition.Entities.TryGetValue(entity.Kind, out var meta) || entity.Slot < meta.SlotMinimum || entity.Slot > meta.SlotMaximum || !keys.Add((entity.Kind, entity.Slot)) || entity.Id != null && (!Identifier.IsMatch(entity.Id) || Regex.IsMatch(entity.Id, @"\d{16,}")) || entity.Metrics == null || entity.Metrics.Count > 16)
                 throw new FormatException("game_progress_entity");

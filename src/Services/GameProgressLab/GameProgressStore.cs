@@ -329,14 +329,14 @@ private static bool MatchComesBefore(GameProgressMatch m,(long Time,string Strea
   // Buckets that extend past the clamped range (first_at before it or last_at after it) are
   // excluded, so partial edge buckets are never shown as complete. They are counted separately
   // below.
-  var samplesRead=db.Query("SELECT bucket,data_json FROM gp_rollups WHERE branch_id=? AND host_id=? AND game=? AND period=? AND bucket>=? AND bucket<=? AND first_at>=? AND last_at<=? ORDER BY bucket LIMIT ?",2,row=>{
+  var rollupsRead=db.Query("SELECT bucket,data_json FROM gp_rollups WHERE branch_id=? AND host_id=? AND game=? AND period=? AND bucket>=? AND bucket<=? AND first_at>=? AND last_at<=? ORDER BY bucket LIMIT ?",2,row=>{
    // Buckets are grouped onto a grid that starts at firstBucket, so groups line up with the range
    // and not with the epoch.
    var source=JsonSerializer.Deserialize<RollupData>((string)row[1],Json)??throw new IOException("Invalid game progress rollup");var actual=Convert.ToInt64(row[0]);var output=(actual-firstBucket)/width*width+firstBucket;
    if(!groups.TryGetValue(output,out var target))groups[output]=target=new();MergeRollup(target,source);return 0;},ct,scope.BranchId,scope.HostId,game,period,firstBucket,lastBucket,earliest,latest,maximum+1).Count;
   // Reading more rows than the scope quota allows, or producing more groups than requested, means
   // a bound was broken. This is reported as an I/O error.
-  if(samplesRead>maximum||groups.Count>limit)throw new IOException("Game progress graph read bound exceeded");
+  if(rollupsRead>maximum||groups.Count>limit)throw new IOException("Game progress graph read bound exceeded");
   var samples=groups.Select(pair=>{var data=pair.Value;var fields=metric is null?data.Metrics.Keys.ToArray():[metric];var metrics=new Dictionary<string,double?>(StringComparer.Ordinal);var aggregates=new Dictionary<string,GameProgressMetricAggregate>(StringComparer.Ordinal);foreach(var field in fields){data.Metrics.TryGetValue(field,out var m);metrics[field]=m?.Last;aggregates[field]=new(m?.Known??0,data.Samples-(m?.Known??0),m?.Min,m?.Max,m is{Known:>0}?m.Sum/m.Known:null,m?.Last);}IReadOnlyDictionary<string,double>deltas=data.Deltas;if(metric is not null)deltas=data.Deltas.TryGetValue(metric,out var total)?new Dictionary<string,double>{[metric]=total}:[];return new GameProgressSample(At(data.LastAt),At(data.ObservedAt),data.Stream,data.Segment,metrics){Aggregates=aggregates,ObservedDeltas=deltas,SourceResolutionSeconds=period,BucketStart=At(pair.Key),BucketEnd=At(pair.Key+width),HasGap=data.Gap,MixedEpisodes=data.Mixed};}).ToArray();
   var oldest=db.Query("SELECT MIN(first_at) FROM gp_rollups WHERE branch_id=? AND host_id=? AND game=? AND period=? AND bucket>=?",1,r=>r[0],ct,scope.BranchId,scope.HostId,game,period,Now-retentionDays*86400000L)[0];
   var skipped=checked((int)db.Query<long>("SELECT COUNT(*) FROM gp_rollups WHERE branch_id=? AND host_id=? AND game=? AND period=? AND bucket>=? AND bucket<=? AND (first_at<? OR last_at>?)",1,row=>Convert.ToInt64(row[0]),ct,scope.BranchId,scope.HostId,game,period,firstBucket,lastBucket,earliest,latest)[0]);
@@ -489,20 +489,20 @@ private static bool MatchComesBefore(GameProgressMatch m,(long Time,string Strea
       // same episode. After a gap, the stored base may be out of date.
       if(record.SparseSnapshot&&gap==0&&existing.Count>0&&Convert.ToInt64(existing[0][4])==watermark)
        effective=MergeSparse(Snapshot(existing[0][3]),record.Snapshot);
-      var snapshot=JsonSerializer.Serialize(effective,Json);
+      var snapshotJson=JsonSerializer.Serialize(effective,Json);
       // Match tracking runs only for version 2 batches.
       if(batch.Version==2)UpdateMatch(db,scope,batch,record,effective,now,gap>0,cancellationToken);
       last=effective;
       var current=existing.Count==0?new():JsonSerializer.Deserialize<Dictionary<string,double>>((string)existing[0][0],Json);
-      var one=new Dictionary<string,double>(current??new(),StringComparer.Ordinal);
-      if(record.Kind=="counter"&&record.Metric is not null&&record.Delta is{} deltaValue)one[record.Metric]=Math.Min(1e15,one.GetValueOrDefault(record.Metric)+deltaValue);
+      var episodeDeltas=new Dictionary<string,double>(current??new(),StringComparer.Ordinal);
+      if(record.Kind=="counter"&&record.Metric is not null&&record.Delta is{} deltaValue)episodeDeltas[record.Metric]=Math.Min(1e15,episodeDeltas.GetValueOrDefault(record.Metric)+deltaValue);
       var baseline=record.Kind=="baseline"||(existing.Count>0&&Convert.ToInt64(existing[0][2])==1);
       // The first record of an episode that is not a baseline counts as one gap, because its
       // starting state was not seen.
-      var rows2=gap+(existing.Count==0&&!baseline?1:0);episodeGap|=rows2>0;
+      var episodeGaps=gap+(existing.Count==0&&!baseline?1:0);episodeGap|=episodeGaps>0;
       if(record.Kind=="counter"&&record.Metric is not null&&record.Delta is{} incrementValue)deltas[record.Metric]=Math.Min(1e15,deltas.GetValueOrDefault(record.Metric)+incrementValue);
       db.Execute("INSERT INTO gp_episodes(branch_id,host_id,game,stream_id,segment_id,first_at,last_at,last_sequence,records,gap_count,has_baseline,snapshot_json,deltas_json) VALUES(?,?,?,?,?,?,?,?,?,?,?,?,?) ON CONFLICT(branch_id,host_id,game,stream_id,segment_id) DO UPDATE SET last_at=MAX(last_at,excluded.last_at),last_sequence=excluded.last_sequence,records=records+1,gap_count=gap_count+excluded.gap_count,has_baseline=MAX(has_baseline,excluded.has_baseline),snapshot_json=excluded.snapshot_json,deltas_json=excluded.deltas_json",
-       scope.BranchId,scope.HostId,batch.Game,batch.StreamId,record.SegmentId,now,now,record.Sequence,1,rows2,baseline?1:0,snapshot,JsonSerializer.Serialize(one,Json));
+       scope.BranchId,scope.HostId,batch.Game,batch.StreamId,record.SegmentId,now,now,record.Sequence,1,episodeGaps,baseline?1:0,snapshotJson,JsonSerializer.Serialize(episodeDeltas,Json));
       if(record.Kind!="sample")db.Execute("INSERT INTO gp_events(branch_id,host_id,game,stream_id,sequence,segment_id,at,observed_at,kind,event_type,metric,delta) VALUES(?,?,?,?,?,?,?,?,?,?,?,?)",scope.BranchId,scope.HostId,batch.Game,batch.StreamId,record.Sequence,record.SegmentId,now,record.ObservedAtUnixMs,record.Kind,record.EventType,record.Metric,record.Delta);
       watermark=record.Sequence;imported++;
      }
