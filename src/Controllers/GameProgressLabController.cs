@@ -80,16 +80,14 @@ public sealed class GameProgressLabController : Microsoft.AspNetCore.Mvc.Control
         IActionResult actionResult;
         if (result.Status != "busy")
         {
-            IActionResult actionResult2 = Ok(result);
-            actionResult = actionResult2;
+            actionResult = Ok(result);
         }
         else
         {
-            IActionResult actionResult2 = Conflict(new
+            actionResult = Conflict(new
             {
                 error = "collection_busy"
             });
-            actionResult = actionResult2;
         }
         return actionResult;
     }
@@ -99,8 +97,7 @@ public sealed class GameProgressLabController : Microsoft.AspNetCore.Mvc.Control
     {
         return Read(hostId, game, async delegate (GameProgressScope scope, CancellationToken ct)
         {
-            GameProgressLatest data = await _store.ReadLatestAsync(scope, game, ct);
-            return Ok(data);
+            return Ok(await _store.ReadLatestAsync(scope, game, ct));
         }, token);
     }
 
@@ -113,8 +110,7 @@ public sealed class GameProgressLabController : Microsoft.AspNetCore.Mvc.Control
         {
             DateTimeOffset end = to ?? DateTimeOffset.UtcNow;
             DateTimeOffset start = from ?? end.AddHours(-1.0);
-            GameProgressSamples data = await _store.ReadSamplesAsync(scope, game, start, end, limit, metric, ct);
-            return Ok(data);
+            return Ok(await _store.ReadSamplesAsync(scope, game, start, end, limit, metric, ct));
         }, token);
     }
 
@@ -123,8 +119,7 @@ public sealed class GameProgressLabController : Microsoft.AspNetCore.Mvc.Control
     {
         return Read(hostId, game, async delegate (GameProgressScope scope, CancellationToken ct)
         {
-            GameProgressEpisodes data = await _store.ReadEpisodesAsync(scope, game, limit, cursor, ct);
-            return Ok(data);
+            return Ok(await _store.ReadEpisodesAsync(scope, game, limit, cursor, ct));
         }, token);
     }
 
@@ -135,7 +130,7 @@ public sealed class GameProgressLabController : Microsoft.AspNetCore.Mvc.Control
         {
             // Matches default to a 24-hour window ending at "to", or at now when "to" is absent.
             DateTimeOffset end = to ?? DateTimeOffset.UtcNow;
-            GameProgressMatches data = await _store.ReadMatchesAsync(scope, game, from ?? end.AddHours(-24.0), end, new GameProgressMatchFilter
+            return Ok(await _store.ReadMatchesAsync(scope, game, from ?? end.AddHours(-24.0), end, new GameProgressMatchFilter
             {
                 Modes = modes,
                 Maps = maps,
@@ -144,8 +139,7 @@ public sealed class GameProgressLabController : Microsoft.AspNetCore.Mvc.Control
                 Completeness = completeness,
                 Lifecycles = lifecycles,
                 StreamId = streamId
-            }, limit, cursor, ct);
-            return Ok(data);
+            }, limit, cursor, ct));
         }, token);
     }
 

@@ -324,7 +324,7 @@ private static bool MatchComesBefore(GameProgressMatch m,(long Time,string Strea
   // Resolution is a multiple of the period and wide enough to fit in limit groups. For example,
   // 3000 minute buckets with limit 1000 gives ceil(3)*60 = 180 s.
   resolution=Math.Max(resolution,(int)Math.Ceiling((double)span/limit)*period);
-  var width=(long)resolution*1000L;
+  var width=resolution*1000L;
   var groups=new SortedDictionary<long,RollupData>();
   // Buckets that extend past the clamped range (first_at before it or last_at after it) are
   // excluded, so partial edge buckets are never shown as complete. They are counted separately
