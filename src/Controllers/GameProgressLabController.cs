@@ -51,7 +51,7 @@ public sealed class GameProgressLabController : Microsoft.AspNetCore.Mvc.Control
             watchers = true,
             pipeCrossSessionAllowed = false,
             pipeCrossSessionReason = "host_only",
-            pollSeconds = 15,
+            pollSeconds = GameProgressLabOptions.PollSeconds,
             hosts = _opt.Hosts.Count,
             lastCycle = _collector.LastCycle
         });

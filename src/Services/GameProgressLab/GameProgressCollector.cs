@@ -47,7 +47,7 @@ public sealed class GameProgressCollector(
                 try { await CollectOnceAsync(stoppingToken); }
                 catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { return; }
                 catch (Exception ex) { LogUnavailable(0, ex); }
-                await _wake.WaitAsync(TimeSpan.FromSeconds(15), stoppingToken);
+                await _wake.WaitAsync(TimeSpan.FromSeconds(GameProgressLabOptions.PollSeconds), stoppingToken);
             }
         }
         catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { }

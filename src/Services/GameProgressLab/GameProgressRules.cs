@@ -126,7 +126,7 @@ public static class GameProgressRules
     private static void ValidateSnapshot(string game, GameProgressSnapshot snapshot) {
         var definition = GameProgressCatalog.Find(game);
         // The metric cap allows every catalog metric plus every legacy name at once.
-        if (snapshot == null || !Roles.Contains(snapshot.Role) || !Contexts.Contains(snapshot.Context) || !Accounting.Contains(snapshot.AccountingStatus) || snapshot.Metrics == null || snapshot.Metrics.Count > definition.Metrics.Count + LegacyMetrics.Count || snapshot.States == null || snapshot.States.Count > 16 || snapshot.Entities == null || snapshot.Entities.Count > 56)
+        if (snapshot == null || !Roles.Contains(snapshot.Role) || !Contexts.Contains(snapshot.Context) || !Accounting.Contains(snapshot.AccountingStatus) || snapshot.Metrics == null || snapshot.Metrics.Count > definition.Metrics.Count + LegacyMetrics.Count || snapshot.States == null || snapshot.States.Count > GameProgressCatalog.MaximumStates || snapshot.Entities == null || snapshot.Entities.Count > GameProgressCatalog.MaximumEntities)
             throw new FormatException("game_progress_snapshot");
         if (snapshot.MatchId is not null && !MatchId.IsMatch(snapshot.MatchId))
             throw new FormatException("game_progress_match");
@@ -153,7 +153,7 @@ public static class GameProgressRules
         var counts = new Dictionary<string, int>(StringComparer.Ordinal);
         foreach (var entity in snapshot.Entities) {
             // Entity ids get the same long-digit-run refusal as state text.
-            if (entity == null || !definition.Entities.TryGetValue(entity.Kind, out var meta) || entity.Slot < meta.SlotMinimum || entity.Slot > meta.SlotMaximum || !keys.Add((entity.Kind, entity.Slot)) || entity.Id != null && (!Identifier.IsMatch(entity.Id) || Regex.IsMatch(entity.Id, @"\d{16,}")) || entity.Metrics == null || entity.Metrics.Count > 16)
+            if (entity == null || !definition.Entities.TryGetValue(entity.Kind, out var meta) || entity.Slot < meta.SlotMinimum || entity.Slot > meta.SlotMaximum || !keys.Add((entity.Kind, entity.Slot)) || entity.Id != null && (!Identifier.IsMatch(entity.Id) || Regex.IsMatch(entity.Id, @"\d{16,}")) || entity.Metrics == null || entity.Metrics.Count > GameProgressCatalog.MaximumEntityMetrics)
                 throw new FormatException("game_progress_entity");
             counts[entity.Kind] = counts.GetValueOrDefault(entity.Kind) + 1;
             if (counts[entity.Kind] > meta.MaximumItems)

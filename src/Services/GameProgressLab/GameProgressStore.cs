@@ -439,7 +439,7 @@ private static bool MatchComesBefore(GameProgressMatch m,(long Time,string Strea
    // The batch is serialized and re-parsed so that storage sees only what survives the wire
    // format. The 64 KiB check applies to that encoded form.
    var encoded=JsonSerializer.SerializeToUtf8Bytes(batch,DetachJson);
-   if(encoded.Length>65_536)return Result("invalid");
+   if(encoded.Length>GameProgressRules.MaxBytes)return Result("invalid");
    batch=GameProgressRules.Parse(encoded);
    // Stream and segment ids are stored as canonical "D" GUIDs so keys and ordinal comparisons are
    // consistent.
