@@ -57,7 +57,7 @@ public sealed partial class GameProgressCollectionControl
             lock (_gate)
             {
                 Load();
-                // Load() is not shown. Every access path calls it under _gate.
+                // Every access path calls Load() under _gate.
                 return new(_enabled, _active.Count, !_enabled && _active.Count > 0, _revision);
             }
         }

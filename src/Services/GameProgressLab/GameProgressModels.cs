@@ -14,7 +14,7 @@ public sealed record GameProgressBatch
     public long OldestSequence { get; init; }
     public long LastSequence { get; init; }
     /// <summary>
-    /// Declared as a count of records; this file does not show it being read.
+    /// A count of records; GameProgressRules only checks its range.
     /// </summary>
     public long DroppedRecords { get; init; }
     public List<GameProgressRecord> Records { get; init; } = [];
