@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 namespace FenmeNo.ModuleUpdater;
 
 /// <summary>
-/// Signed update request; Mac is presumably computed over the other fields with the enrolled
+/// Signed update request; Mac is computed over the other fields with the enrolled
 /// helper's secret, so changing field order or format invalidates signatures.
 /// </summary>
 public sealed record ModuleUpdateRequest(
