@@ -127,8 +127,7 @@ public sealed class TaskbarSettingsStore
         {
             using (var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
-                var bytes = Encoding.UTF8.GetBytes(value);
-                stream.Write(bytes);
+                stream.Write(Encoding.UTF8.GetBytes(value));
                 // Flushing to disk before the move means the renamed file already holds the full
                 // content if power is lost.
                 stream.Flush(true);

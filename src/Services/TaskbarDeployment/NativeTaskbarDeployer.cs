@@ -126,7 +126,7 @@ public sealed class NativeTaskbarDeployer
             await using (var content = File.OpenRead(release.ArchivePath))
                 await UploadStreamAsync(native, hostId, directory + "\\release.zip", content, token);
             var apply = probe with { Phase = "apply" };
-            return result = await DispatchAsync(native, apply, release, settings,
+            return await DispatchAsync(native, apply, release, settings,
                 autoUpdate, Authorized, token);
         }
         finally
