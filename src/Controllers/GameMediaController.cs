@@ -73,8 +73,7 @@ public sealed class GameMediaController(GameMediaStore store, IGizmoDbContextPro
             // The game is checked before the store is touched, so no upload is begun for a game
             // the venue cannot run.
             if (!await GameExists(body.ApplicationId, ct)) return NotFound(new { status = "game_media_game_unavailable" });
-            var value = await _store.BeginAsync(body, ct);
-            return Ok(value);
+            return Ok(await _store.BeginAsync(body, ct));
         }
         catch (GameMediaException problem) { return StatusCode(problem.Status, new { status = problem.Code }); }
     }
@@ -112,8 +111,7 @@ public sealed class GameMediaController(GameMediaStore store, IGizmoDbContextPro
     {
         try
         {
-            var value = await _store.ChunkAsync(body.UploadId, body.Offset, body.Data, ct);
-            return Ok(new { status = "ok", nextOffset = value });
+            return Ok(new { status = "ok", nextOffset = await _store.ChunkAsync(body.UploadId, body.Offset, body.Data, ct) });
         }
         catch (GameMediaException problem) { return StatusCode(problem.Status, new { status = problem.Code }); }
     }
