@@ -25,8 +25,8 @@ public sealed class GameMediaController(GameMediaStore store, IGizmoDbContextPro
     {
         title = 10485760,
         subtitle = 41943040,
-        chunk = 262144,
-        total = 536870912L,
+        chunk = GameMediaStore.ChunkBytes,
+        total = GameMediaStore.QuotaBytes,
         uploads = 128
     };
     /// <summary>
